@@ -16,7 +16,7 @@ using System.Runtime.InteropServices;
 
 namespace Cysarel.OctaneRender.AutoCADPlugin
 {
-    class BrepExtension
+    static class BrepExtension
     {
         private static class AcBrLoopVertexTraverser
         {
@@ -41,14 +41,14 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             public double z;
         }
 
-        public static Point2d GetParamPoint(Autodesk.AutoCAD.BoundaryRepresentation.Element2dNodeEnumerator e2d) 
+        public static Point2d GetParamPoint(this Autodesk.AutoCAD.BoundaryRepresentation.Element2dNodeEnumerator e2d) 
         {
             AcGePoint2d point = new AcGePoint2d();
             AcBrLoopVertexTraverser.getParamPoint(e2d.UnmanagedObject, ref point);
             return new Point2d(point.x, point.y);
         }
 
-        public static Point3d GetSurfaceNormal(Autodesk.AutoCAD.BoundaryRepresentation.Element2dNodeEnumerator e2d) 
+        public static Point3d GetSurfaceNormal(this Autodesk.AutoCAD.BoundaryRepresentation.Element2dNodeEnumerator e2d) 
         {
             AcGePoint3d point = new AcGePoint3d();
             AcBrLoopVertexTraverser.getSurfaceNormal(e2d.UnmanagedObject, ref point );

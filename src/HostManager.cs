@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Runtime;
 using ApplicationServices = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Colors;
@@ -788,7 +787,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
                                             viewNode = Node.CreateNodesFromOctaneApiNodes(octaneApiMaterialNode, name, null);
                                             viewNode.m_ElementIndex = new ElementIndex(viewElementIndex);
-                                            MaterialManager.AppendMaterialNode(viewNode, viewNode.m_ElementIndex);
+                                            ViewManager.AppendViewNode(viewNode, viewNode.m_ElementIndex);
                                         }
                                     }
                                 }

@@ -18,6 +18,15 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
     public class Node
     {
+        public enum Type
+        {
+            NT_FLOAT = 6,
+            NT_TRANSFORM = 27,
+            NT_RGB = 33,
+            NT_TEX_IMAGE = 34,
+            NT_TEX_FLOAT = 36
+        }
+
         public static string DELETE_NODE_STRING = "Disconnect";
         public static string NOT_CONNECTED_STRING = "Not Connected";
 
@@ -216,7 +225,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
         public string m_Package = "";
 
-        public static Node CreateNodesFromOctaneApiNodes(IntPtr octaneApiNode, string pinName, Node parent)
+        public static Node CreateNodesFromOctaneApiNodes(IntPtr octaneApiNode, string pinName, Node parent = null)
         {
             Node thisNode = new Node(octaneApiNode, pinName, parent);
 

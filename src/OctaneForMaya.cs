@@ -303,6 +303,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
     /// <summary>Tex Noise node type.</summary>
     NT_TEX_NOISE,
     NT_FILE,
+    NT_CAM = NODETYPE_RENDER_TARGET,
   }
 
 	#endregion

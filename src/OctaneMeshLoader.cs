@@ -7,12 +7,10 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.BoundaryRepresentation;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using OctaneRender.AutoCAD;
 
 using System.Runtime.InteropServices;
 using Autodesk.AutoCAD.GraphicsInterface;
 using Autodesk.AutoCAD.Colors;
-using Autodesk.AutoCAD.Internal.PropertyInspector;
 using BrepEntity = Autodesk.AutoCAD.BoundaryRepresentation.BrepEntity;
 using BrepFace = Autodesk.AutoCAD.BoundaryRepresentation.Face;
 using Face = Autodesk.AutoCAD.DatabaseServices.Face;

@@ -8,7 +8,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 
-using OctaneRenderAutoCADPlugin.OctaneWrapper;
 
 namespace Cysarel.OctaneRender.AutoCADPlugin {
     public class UiManager {

@@ -9,9 +9,6 @@ using Autodesk.AutoCAD.EditorInput;
 
 using System.Windows.Forms;
 
-using OctaneWrapper;
-using OctaneEngine;
-using OctaneEngine.ViewportControl;
 
 namespace Cysarel.OctaneRender.AutoCADPlugin
 {
@@ -82,28 +79,28 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             if((m_DefaultRenderTargetNode != null) && (m_DefaultRenderTargetNode.m_OctaneApiNode != IntPtr.Zero)) return m_DefaultRenderTargetNode.m_OctaneApiNode;
 
             //                                           label = Render target
-            IntPtr newRendertargetApiNode = OctaneWrapper.OctaneWrapper.CreateNode(56);
+            IntPtr newRendertargetApiNode = OctaneWrapper.CreateNode(56);
 
             //                                          label = Environment
-            IntPtr environmentApiNode = OctaneWrapper.OctaneWrapper.CreateNode(14);
+            IntPtr environmentApiNode = OctaneWrapper.CreateNode(14);
 
-            var newModelApiNode = OctaneWrapper.OctaneWrapper.GetPinNodeByName(environmentApiNode, "model");
-            OctaneWrapper.OctaneWrapper.SetInt3Param(newModelApiNode, 0, new Int3(1, 0, 0));
-            OctaneWrapper.OctaneWrapper.SetPinNodeByPinName(newRendertargetApiNode, "environment", environmentApiNode);
+            var newModelApiNode = OctaneWrapper.GetPinNodeByName(environmentApiNode, "model");
+            OctaneWrapper.SetInt3Param(newModelApiNode, 0, new Int3(1, 0, 0));
+            OctaneWrapper.SetPinNodeByPinName(newRendertargetApiNode, "environment", environmentApiNode);
 
-            var cameraApiNode = OctaneWrapper.OctaneWrapper.GetPinNodeByName(newRendertargetApiNode, "camera");
-            var fovApiNode = OctaneWrapper.OctaneWrapper.GetPinNodeByName(cameraApiNode, "fov");
-            OctaneWrapper.OctaneWrapper.SetFloat4Param(fovApiNode, 0, new Float4(50.0f, 0.0f, 0.0f, 0.0f));
-            var nearClippDepthApiNode = OctaneWrapper.OctaneWrapper.GetPinNodeByName(cameraApiNode, "nearClipDepth");
-            OctaneWrapper.OctaneWrapper.SetFloat4Param(nearClippDepthApiNode, 0, new Float4(0.001f, 0.0f, 0.0f, 0.0f));
+            var cameraApiNode = OctaneWrapper.GetPinNodeByName(newRendertargetApiNode, "camera");
+            var fovApiNode = OctaneWrapper.GetPinNodeByName(cameraApiNode, "fov");
+            OctaneWrapper.SetFloat4Param(fovApiNode, 0, new Float4(50.0f, 0.0f, 0.0f, 0.0f));
+            var nearClippDepthApiNode = OctaneWrapper.GetPinNodeByName(cameraApiNode, "nearClipDepth");
+            OctaneWrapper.SetFloat4Param(nearClippDepthApiNode, 0, new Float4(0.001f, 0.0f, 0.0f, 0.0f));
 
-            var imagerApiNode = OctaneWrapper.OctaneWrapper.GetPinNodeByName(newRendertargetApiNode, "imager");
-            var hotpixelRemovelApiNode = OctaneWrapper.OctaneWrapper.GetPinNodeByName(imagerApiNode, "hotpixel_removal");
-            OctaneWrapper.OctaneWrapper.SetFloat4Param(hotpixelRemovelApiNode, 0, new Float4(0.0f, 0.0f, 0.0f, 0.0f));
+            var imagerApiNode = OctaneWrapper.GetPinNodeByName(newRendertargetApiNode, "imager");
+            var hotpixelRemovelApiNode = OctaneWrapper.GetPinNodeByName(imagerApiNode, "hotpixel_removal");
+            OctaneWrapper.SetFloat4Param(hotpixelRemovelApiNode, 0, new Float4(0.0f, 0.0f, 0.0f, 0.0f));
 
-            var kernelApiNode = OctaneWrapper.OctaneWrapper.GetPinNodeByName(newRendertargetApiNode, "kernel");
-            var kernelRayEpsilonApiNode = OctaneWrapper.OctaneWrapper.GetPinNodeByName(kernelApiNode, "rayepsilon");
-            OctaneWrapper.OctaneWrapper.SetFloat4Param(kernelRayEpsilonApiNode, 0, new Float4(0.001f, 0.0f, 0.0f, 0.0f));
+            var kernelApiNode = OctaneWrapper.GetPinNodeByName(newRendertargetApiNode, "kernel");
+            var kernelRayEpsilonApiNode = OctaneWrapper.GetPinNodeByName(kernelApiNode, "rayepsilon");
+            OctaneWrapper.SetFloat4Param(kernelRayEpsilonApiNode, 0, new Float4(0.001f, 0.0f, 0.0f, 0.0f));
 
             return newRendertargetApiNode;
         }
@@ -300,7 +297,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             m_GeometrygroupApiNode = IntPtr.Zero; // give it a default zero value in case no geometry node is found.
             if (UiManager.IsViewportOpen() && RenderManager.GetCurrentRenderTargetNode().m_OctaneApiNode != IntPtr.Zero)
             {
-                m_GeometrygroupApiNode = OctaneWrapper.OctaneWrapper.GetPinNodeByName(RenderManager.GetCurrentRenderTargetNode().m_OctaneApiNode, "mesh");
+                m_GeometrygroupApiNode = OctaneWrapper.GetPinNodeByName(RenderManager.GetCurrentRenderTargetNode().m_OctaneApiNode, "mesh");
             }
         }
         static private void RestoreGeometrygroupApiNode()
@@ -310,7 +307,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
             if (UiManager.IsViewportOpen() && m_GeometrygroupApiNode != IntPtr.Zero)
             {
-                OctaneWrapper.OctaneWrapper.SetPinNodeByPinName(RenderManager.GetCurrentRenderTargetNode().m_OctaneApiNode, "mesh", m_GeometrygroupApiNode);
+                OctaneWrapper.SetPinNodeByPinName(RenderManager.GetCurrentRenderTargetNode().m_OctaneApiNode, "mesh", m_GeometrygroupApiNode);
                 if (!UiManager.IsResolutionLocked())
                 {
                     RenderManager.SetResolutionAndCameraPins();
@@ -321,7 +318,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                     Node resolutionNode = RenderManager.GetCurrentRenderTargetNode().GetChildNode("resolution");
                     resolutionNode.SetTreeItemText();
                 }
-                OctaneWrapper.OctaneWrapper.SetRenderTargetNode(RenderManager.GetCurrentRenderTargetNode().m_OctaneApiNode);
+                OctaneWrapper.SetRenderTargetNode(RenderManager.GetCurrentRenderTargetNode().m_OctaneApiNode);
             }
 
         }
