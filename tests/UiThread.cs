@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
+{
+    // Runs test code on one WinForms thread (the plug-in's forms, timers and message boxes live there)
+    // and closes the message boxes it meets, recording their text.
+    public static class UiThread
+    {
+        private static Control m_Invoker;
+        public static List<string> Messages = new List<string>();
+
+        public static void Run(Action action)
+        {
+            if (m_Invoker == null)
+            {
+                ManualResetEvent ready = new ManualResetEvent(false);
+                Thread thread = new Thread(() =>
+                {
+                    m_Invoker = new Control();
+                    m_Invoker.CreateControl();
+                    System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 100 };
+                    closer.Tick += (s, e) => CloseMessageBoxes();
+                    closer.Start();
+                    ready.Set();
+                    Application.Run();
+                });
+                thread.IsBackground = true;
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.Start();
+                ready.WaitOne();
+            }
+            Exception failure = null;
+            m_Invoker.Invoke(new Action(() =>
+            {
+                try { action(); }
+                catch (Exception ex) { failure = ex; }
+            }));
+            if (failure != null)
+            {
+                throw new Exception(failure.Message, failure);
+            }
+        }
+
+        // pumps the UI thread's messages for a while (render timers, message boxes)
+        public static void Pump(int milliseconds)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
+            while (DateTime.Now < end)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+
+        private static void CloseMessageBoxes()
+        {
+            foreach (Form form in new List<Form>(Application.OpenForms.Cast<Form>()))
+            {
+                if (form.GetType().Name.Contains("MessageBox"))
+                {
+                    FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                    Messages.Add(text != null ? (string)text.GetValue(form) : form.Text);
+                    form.Close();
+                }
+            }
+        }
+    }
+}
