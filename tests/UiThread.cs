@@ -21,8 +21,9 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
                 ManualResetEvent ready = new ManualResetEvent(false);
                 Thread thread = new Thread(() =>
                 {
-                    m_Invoker = new Control();
-                    m_Invoker.CreateControl();
+                    Form mainWindow = new Form { Text = "AutoCAD main window", Width = 1200, Height = 800 };
+                    mainWindow.Show();
+                    m_Invoker = mainWindow;
                     System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 100 };
                     closer.Tick += (s, e) => CloseMessageBoxes();
                     closer.Start();

@@ -75,6 +75,7 @@ namespace Autodesk.AutoCAD.EditorInput
             view.ViewDirection = viewport.ViewDirection;
             view.PerspectiveEnabled = viewport.PerspectiveEnabled;
             view.LensLength = viewport.LensLength;
+            view.IsPaperspaceView = m_PaperspaceView;
             view.m_IdOf = viewport;
             return view;
         }
@@ -86,7 +87,10 @@ namespace Autodesk.AutoCAD.EditorInput
             viewport.ViewDirection = value.ViewDirection;
             viewport.PerspectiveEnabled = value.PerspectiveEnabled;
             viewport.LensLength = value.LensLength;
+            m_PaperspaceView = value.IsPaperspaceView;
         }
+
+        private bool m_PaperspaceView;
 
         public PromptSelectionResult SelectImplied()
         {
