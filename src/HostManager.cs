@@ -1216,8 +1216,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
                 foreach (string _strFilePath in System.IO.Directory.EnumerateFiles(_directoryPath, "*.xml"))
                 {
-                    filename = _strFilePath.Substring(_strFilePath.LastIndexOf("\\") + 1);
-                    filename = filename.Substring(0, filename.LastIndexOf(".xml"));
+                    filename = System.IO.Path.GetFileNameWithoutExtension(_strFilePath);
                     setupForm.favouritesComboBox.Items.Add(filename);
                 }
 

@@ -396,7 +396,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 			favouriteName = Node.CleanseFileName(favouriteName);
 			if (favouriteName != "")
 			{
-				topNode.SaveNodeTreeToXmlFile(favouritesPath + "\\" + favouriteName + materialFileExtension);
+				topNode.SaveNodeTreeToXmlFile(System.IO.Path.Combine(favouritesPath, favouriteName + materialFileExtension));
 			}
 			HostManager.FillFavouritesComboBox(UiManager.GetSetupForm());
 		}
@@ -415,7 +415,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 				favouritesPath += favouritesFolder;
 
 				String favouriteName = UiManager.GetSetupForm().favouritesComboBox.Text;
-				String favouriteFileName = favouritesPath + "\\" + favouriteName + materialFileExtension;
+				String favouriteFileName = System.IO.Path.Combine(favouritesPath, favouriteName + materialFileExtension);
 
 				if (favouriteName != "")
 				{

@@ -1870,7 +1870,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                 int index = thisTreeNode.Index;
                 TreeNode newTreeNode = new TreeNode(oldNode.m_PinName);
                 newTreeNode.Tag = newNode;    // Replaces the node pointer of the tree nodes to the new node
-                treeView.Nodes.Remove(thisTreeNode);
+                thisTreeNode.Remove();
                 parentTreeNode.Nodes.Insert(index, newTreeNode);
 
                 ReplaceNode(oldNode, newNode);

@@ -519,13 +519,6 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                         return;
                     }
                     newNode = Node.ChangeNodeType(node, newType);
-                    if (newNode != null && node.m_TreeNode != null && node.m_TreeNode.TreeView != null && node.m_TreeNode != newNode.m_TreeNode)
-                    {
-                        // ChangeNodeType removes the old item through TreeView.Nodes, which on Mono leaves a non-root item in place
-                        m_IgnoreTreeSelectionEvents = true;
-                        node.m_TreeNode.Remove();
-                        m_IgnoreTreeSelectionEvents = false;
-                    }
                 }
                 if (newNode == null)
                 {
