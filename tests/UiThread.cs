@@ -13,6 +13,8 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
     {
         private static Control m_Invoker;
         public static List<string> Messages = new List<string>();
+        // the file name the next open or save file dialog answers with (null: such a dialog is cancelled)
+        public static string FileName;
 
         public static void Run(Action action)
         {
@@ -58,11 +60,29 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
             }
         }
 
+        private static IEnumerable<Control> Controls(Control parent)
+        {
+            return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
+        }
+
         private static void CloseMessageBoxes()
         {
             foreach (Form form in new List<Form>(Application.OpenForms.Cast<Form>()))
             {
-                if (form.GetType().Name.Contains("MessageBox"))
+                ComboBox fileNameBox = Controls(form).OfType<ComboBox>().FirstOrDefault(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown);
+                Button accept = Controls(form).OfType<Button>().FirstOrDefault(b => b.Text == "Open" || b.Text == "Save");
+                if (form.GetType().Name == "DialogForm" && accept != null && fileNameBox != null)
+                {
+                    if (FileName == null)
+                    {
+                        form.DialogResult = DialogResult.Cancel;
+                        continue;
+                    }
+                    fileNameBox.Text = FileName;
+                    FileName = null;
+                    accept.PerformClick();
+                }
+                else if (form.GetType().Name.Contains("MessageBox"))
                 {
                     FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
                     Messages.Add(text != null ? (string)text.GetValue(form) : form.Text);
