@@ -658,6 +658,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                                     // create the new nodes tree:
 
                                     myNode = Node.CreateNodesFromOctaneApiNodes(octaneApiMaterialNode, "default rendertarget", null);
+                                    myNode.m_ElementIndex = GetProjectBrowserElement();
 
                                     ViewManager.m_DefaultRenderTargetNode = myNode;
                                     RenderManager.SetCurrentRenderTarget(myNode);

@@ -431,7 +431,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
         
                 var rendertargetApiNode = ViewManager.CreateDefaultRendertargetApiNode();
 
-                var pinNameString = "";
+                var pinNameString = "view rendertarget";
                 var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
 
                 Database db = doc.Database;
