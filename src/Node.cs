@@ -2854,7 +2854,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                                     newNode.m_Package = newNode.m_NodeValueString.Substring(newNode.m_NodeValueString.IndexOf(PKG_STRING) + 4);
                                     newNode.m_NodeValueString = newNode.m_NodeValueString.Substring(0, newNode.m_NodeValueString.IndexOf(PKG_STRING));
                                 }
-                                else if (newNode.m_NodeValueString.Length > 0 && newNode.m_NodeValueString.Contains("\\")==false)
+                                else if (newNode.m_NodeValueString.Length > 0 && newNode.m_NodeValueString.Contains(Path.DirectorySeparatorChar.ToString())==false)
                                 {
                                     newNode.m_NodeValueString = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) +
                                                    "\\OctaneRender for AutoCAD\\Favourites\\" + newNode.m_NodeValueString;
