@@ -378,6 +378,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin {
                 m_SetupFormPalette.DockEnabled = (DockSides.Left | DockSides.Right);
                 m_SetupFormPalette.Add("OctaneRenderForAutoCAD", m_SetupForm);
                 m_SetupFormPalette.KeepFocus = false;
+                m_SetupFormPalette.StateChanged += m_SetupFormPalette_StateChanged;
                 m_SetupFormPalette.Visible = true;
 
                 RenderManager.ClearCurrentRenderTarget();
@@ -399,6 +400,9 @@ namespace Cysarel.OctaneRender.AutoCADPlugin {
         }
 
         static void m_SetupFormPalette_StateChanged(object sender, PaletteSetStateEventArgs e) {
+            if (e.NewState == StateEventIndex.Hide) {
+                CloseSetupWindow();
+            }
         }
 
         public static bool IsCameraLocked() {

@@ -75,6 +75,26 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
         }
 
         [Fact]
+        public void ClosingThePaletteClosesTheViewportWithIt()
+        {
+            ViewportTests.OpenViewport();
+            UiThread.Run(() =>
+            {
+                SetupForm form = UiManager.GetSetupForm();
+                Drawings.Get<Form>(UiManager.m_SetupFormPalette, "m_Form").Close();
+                UiThread.Pump(200);
+                Assert.False(UiManager.IsViewportOpen());
+                Assert.False(UiManager.IsSetupWindowOpen());
+                Assert.True(UiManager.m_SetupFormPalette.IsDisposed);
+
+                OctanePlugin.OctaneCommand();
+                Assert.NotSame(form, UiManager.GetSetupForm());
+                Assert.True(UiManager.m_SetupFormPalette.Visible);
+                Assert.Equal("default rendertarget", ((Node)UiManager.GetSetupForm().settingsTreeView.Nodes[0].Tag).m_PinName);
+            });
+        }
+
+        [Fact]
         public void EveryNodeTypeRowRoundTripsThroughItsTypeId()
         {
             int row = 0;

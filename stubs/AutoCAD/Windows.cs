@@ -35,9 +35,23 @@ namespace Autodesk.AutoCAD.Windows
         }
     }
 
+    public enum StateEventIndex
+    {
+        Show,
+        Hide
+    }
+
     public class PaletteSetStateEventArgs : EventArgs
     {
+        public PaletteSetStateEventArgs(StateEventIndex newState)
+        {
+            NewState = newState;
+        }
+
+        public StateEventIndex NewState { get; private set; }
     }
+
+    public delegate void PaletteSetStateEventHandler(object sender, PaletteSetStateEventArgs e);
 
     // Shown docked at the right side of the host's main form; its close box hides it, as AutoCAD's does.
     public class PaletteSet : Window
@@ -59,9 +73,15 @@ namespace Autodesk.AutoCAD.Windows
                 {
                     e.Cancel = true;
                     Visible = false;
+                    if (StateChanged != null)
+                    {
+                        m_Form.Parent.BeginInvoke(new Action(() => StateChanged(this, new PaletteSetStateEventArgs(StateEventIndex.Hide))));
+                    }
                 }
             };
         }
+
+        public event PaletteSetStateEventHandler StateChanged;
 
         public DockSides DockEnabled { get; set; }
         public bool KeepFocus { get; set; }
