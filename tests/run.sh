@@ -2,7 +2,7 @@
 # Runs the tests (built by ./build.sh) under mono and Xvfb; the last line is 'N passed, N failed'.
 cd "$(dirname "$0")/.."
 export XDG_DATA_HOME="$(mktemp -d)" OCTANE_STANDIN_DEVICES="$(mktemp)"
-runner="$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)"
+runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 xvfb-run -a -s "-screen 0 1400x900x24" mono "$runner" out/OctaneRenderForAutoCAD.Tests.dll -noappdomain -parallel none -xml out/test-results.xml
 status=$?
 summary=$(grep -o '<assembly [^>]*' out/test-results.xml 2>/dev/null | head -1)
