@@ -83,6 +83,12 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
                 Assert.Equal(mesh.PolygonVertices, mesh.VerticesPerPoly.Take(mesh.Polygons).Sum());
                 Assert.All(mesh.PolyVertexIndices.Take(mesh.PolygonVertices), i => Assert.InRange(i, 0, mesh.Vertices - 1));
                 Assert.All(mesh.PolyMaterialIndices.Take(mesh.Polygons), m => Assert.Equal(mesh.Materials[material], m));
+                int first = 0;
+                foreach (int count in mesh.VerticesPerPoly.Take(mesh.Polygons))
+                {
+                    Assert.Equal(count, mesh.PolyVertexIndices.Skip(first).Take(count).Distinct().Count());
+                    first += count;
+                }
                 // the unit square or cube, converted to Octane's Y-up axes: x, z -> y, y -> -z
                 foreach (ApiVector v in mesh.VertexArray.Take(mesh.Vertices))
                 {
