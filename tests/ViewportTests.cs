@@ -171,6 +171,29 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
         }
 
         [Fact]
+        public void TheResolutionFollowsTheViewportUnlessLocked()
+        {
+            OpenViewport();
+            UiThread.Run(() =>
+            {
+                ViewportForm viewport = UiManager.GetViewportForm();
+                Node resolution = RenderManager.GetCurrentRenderTargetNode().GetChildNode("resolution");
+                viewport.Width += 100;
+                UiThread.Pump(800);
+                Assert.Equal(viewport.panel1.Width - UiManager.viewportPadding, resolution.m_NodeValueInt3.x);
+                Assert.Equal(resolution.m_NodeValueInt3.x, Image().Width);
+
+                UiManager.GetSetupForm().resolutionLockCheckBox.Checked = true;
+                int locked = resolution.m_NodeValueInt3.x;
+                viewport.Width -= 200;
+                UiThread.Pump(800);
+                UiManager.GetSetupForm().resolutionLockCheckBox.Checked = false;
+                Assert.Equal(locked, resolution.m_NodeValueInt3.x);
+                UiManager.CloseViewport();
+            });
+        }
+
+        [Fact]
         public void PaperSpaceAndEmptyDrawingsDoNotOpen()
         {
             Document doc = PaletteTests.Open();
