@@ -35,11 +35,6 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
             return value.x;
         }
 
-        private static System.Collections.Generic.IEnumerable<Control> Controls(Control parent)
-        {
-            return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
-        }
-
         private static void Menu(string command)
         {
             UiManager.GetSetupForm().settingsTreeView.ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == command).PerformClick();
@@ -163,8 +158,8 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
                 form.m_CudaCheckBoxes[0].Checked = !OctaneWrapper.GetDeviceRenderActivity(0);
                 form.m_CudaPriorityCheckBoxes[0].Checked = !OctaneWrapper.GetDeviceUsesRenderPriority(0);
                 bool activity = form.m_CudaCheckBoxes[0].Checked, priority = form.m_CudaPriorityCheckBoxes[0].Checked;
-                Controls(form).OfType<TabControl>().First().SelectedIndex = 2;
-                Controls(form).OfType<Button>().First(b => b.Text == "Apply").PerformClick();
+                UiThread.Controls(form).OfType<TabControl>().First().SelectedIndex = 2;
+                UiThread.Controls(form).OfType<Button>().First(b => b.Text == "Apply").PerformClick();
                 Assert.Equal(activity, OctaneWrapper.GetDeviceRenderActivity(0));
                 Assert.Equal(priority, OctaneWrapper.GetDeviceUsesRenderPriority(0));
             });

@@ -60,7 +60,8 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
             }
         }
 
-        private static IEnumerable<Control> Controls(Control parent)
+        // every control inside the parent, at any depth
+        public static IEnumerable<Control> Controls(Control parent)
         {
             return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
         }
