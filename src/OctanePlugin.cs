@@ -14,6 +14,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
         public void Initialize()
         {
             UiManager.Init();
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.DocumentActivated += new DocumentCollectionEventHandler(DocumentManager_DocumentActivated);
         }
 
         public void Terminate()
@@ -43,6 +44,15 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             catch (System.Exception ex)
             {
                 UiManager.DisplayException("OctaneCommand", ex);
+            }
+        }
+
+        // another open drawing became the active one: the open palette moves to it, as OCTANE does for a changed drawing
+        private static void DocumentManager_DocumentActivated(object sender, DocumentCollectionEventArgs e)
+        {
+            if (UiManager.IsSetupWindowOpen() && HostManager.CurrentDocumentHasChanged())
+            {
+                OctaneCommand();
             }
         }
 

@@ -18,7 +18,13 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
             {
                 new OctanePlugin().Initialize();
             }
-            Document doc = AcApplication.DocumentManager.Add("acad.dwt");
+            // the palette of an earlier test is closed first, or it would move to the new drawing (DocumentActivated)
+            Document doc = null;
+            UiThread.Run(() =>
+            {
+                UiManager.CloseSetupWindow();
+                doc = AcApplication.DocumentManager.Add("acad.dwt");
+            });
             doc.Database.Insunits = UnitsValue.Meters;
             return doc;
         }

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Xunit;
 using AcApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
@@ -10,11 +11,15 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
 {
     public class SaveDataTests
     {
-        // makes the drawing active (a click on its tab) and types OCTANE
+        // closes the palette, makes the drawing active (a click on its tab) and types OCTANE
         private static void Octane(Document doc)
         {
-            AcApplication.DocumentManager.MdiActiveDocument = doc;
-            UiThread.Run(() => OctanePlugin.OctaneCommand());
+            UiThread.Run(() =>
+            {
+                UiManager.CloseSetupWindow();
+                AcApplication.DocumentManager.MdiActiveDocument = doc;
+                OctanePlugin.OctaneCommand();
+            });
         }
 
         // selects the node in its palette tree and types the value into its first field, as a user does
@@ -132,25 +137,40 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
         }
 
         [Fact]
-        public void SavingAnotherDrawingWritesNoDataAndADrawingWithoutDataOpensWithDefaults()
+        public void SwitchingDrawingsMovesTheOpenPaletteAndEachSaveWritesOnlyItsOwnDrawingsData()
         {
-            Document b = Drawings.Sample();
-            Octane(b);
+            Document b = Drawings.New();
+            Drawings.Add(b, Drawings.Square(0, 0, 1), Drawings.Layer(b, "FloorB"), Drawings.Material(b, "Green Glass", new EntityColor(0, 160, 60)));
             Document a = PaletteTests.Open();
             UiThread.Run(() =>
             {
                 Type(UiManager.GetSetupForm().settingsTreeView, Setting("camera", "fov"), "35");
                 Material("Red Plastic", true);
+                a.Database.Save();
+
+                // a click on B's tab: the palette shows B's defaults, and B's viewport adds B's materials
                 AcApplication.DocumentManager.MdiActiveDocument = b;
-                b.Database.Save();
-                Assert.Equal(ObjectId.Null, Record(a, "OctaneRendertarget"));
-                Assert.Equal(ObjectId.Null, Record(b, "OctaneRendertarget"));
-            });
-            Octane(b);
-            UiThread.Run(() =>
-            {
+                Assert.True(UiManager.IsSetupWindowOpen());
                 Assert.Equal(50f, Setting("camera", "fov").m_NodeValueFloat4.x);
                 Assert.Empty(MaterialElementManager.m_Materials);
+                UiManager.ShowViewportForm();
+                UiThread.Pump(700);
+                Assert.True(UiManager.IsViewportOpen());
+                Assert.NotNull(Material("Green Glass"));
+
+                AcApplication.DocumentManager.MdiActiveDocument = a;
+                Assert.False(UiManager.IsViewportOpen());
+                Assert.Equal(35f, Setting("camera", "fov").m_NodeValueFloat4.x);
+                a.Database.Save();
+                Assert.Contains("Red Plastic", RecordText(a, "OctaneMaterial0"));
+                Assert.Equal(ObjectId.Null, Record(a, "OctaneMaterial1"));
+
+                // with the palette closed a switch changes nothing, and saving the other drawing writes no data
+                UiManager.CloseSetupWindow();
+                AcApplication.DocumentManager.MdiActiveDocument = b;
+                Assert.False(UiManager.IsSetupWindowOpen());
+                b.Database.Save();
+                Assert.Equal(ObjectId.Null, Record(b, "OctaneRendertarget"));
             });
         }
 

@@ -90,6 +90,18 @@ namespace Autodesk.AutoCAD.ApplicationServices
         }
     }
 
+    public delegate void DocumentCollectionEventHandler(object sender, DocumentCollectionEventArgs e);
+
+    public class DocumentCollectionEventArgs : EventArgs
+    {
+        internal DocumentCollectionEventArgs(Document document)
+        {
+            Document = document;
+        }
+
+        public Document Document { get; private set; }
+    }
+
     public class DocumentCollection : IEnumerable<Document>
     {
         private readonly List<Document> m_Documents = new List<Document>();
@@ -98,7 +110,26 @@ namespace Autodesk.AutoCAD.ApplicationServices
         {
         }
 
-        public Document MdiActiveDocument { get; set; }
+        private Document m_MdiActiveDocument;
+
+        // Raised, as AutoCAD does, when another drawing becomes the active one (a tab switch, a new drawing).
+        public event DocumentCollectionEventHandler DocumentActivated;
+
+        public Document MdiActiveDocument
+        {
+            get { return m_MdiActiveDocument; }
+            set
+            {
+                if (value != m_MdiActiveDocument)
+                {
+                    m_MdiActiveDocument = value;
+                    if (DocumentActivated != null)
+                    {
+                        DocumentActivated(this, new DocumentCollectionEventArgs(value));
+                    }
+                }
+            }
+        }
 
         public int Count
         {
