@@ -3006,7 +3006,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                     if (filenameChars[i] < 'a' ||
                         filenameChars[i] > 'z')
                     {
-                        if (filenameChars[i] < '1' ||
+                        if (filenameChars[i] < '0' ||
                             filenameChars[i] > '9')
                         {
                             if (filenameChars[i] != '-' &&

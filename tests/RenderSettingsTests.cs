@@ -211,7 +211,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
         [Fact]
         public void CleanseFileNameReplacesWhatAFileNameCannotHold()
         {
-            Assert.Equal("Red Plastic_ 2-b__x_y__", Node.CleanseFileName("Red Plastic, 2-b:\\x/y?*"));
+            Assert.Equal("Red Plastic_ 2020-b__x_y__", Node.CleanseFileName("Red Plastic, 2020-b:\\x/y?*"));
         }
     }
 }

@@ -1,10 +1,13 @@
 #!/usr/bin/env bash
 # Runs the tests (built by ./build.sh) under mono and Xvfb; the last line is 'N passed, N failed'.
 cd "$(dirname "$0")/.."
-export XDG_DATA_HOME="$(mktemp -d)" OCTANE_STANDIN_DEVICES="$(mktemp)"
+# one temporary folder for all the tests write: under Mono the plug-in's data files land beside XDG_DATA_HOME (see README)
+tmp="$(mktemp -d)" && mkdir "$tmp/share" "$tmp/temp"
+export TMPDIR="$tmp/temp" XDG_DATA_HOME="$tmp/share" OCTANE_STANDIN_DEVICES="$tmp/devices"
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 xvfb-run -a -s "-screen 0 1400x900x24" mono "$runner" out/OctaneRenderForAutoCAD.Tests.dll -noappdomain -parallel none -xml out/test-results.xml
 status=$?
+rm -rf "$tmp"
 summary=$(grep -o '<assembly [^>]*' out/test-results.xml 2>/dev/null | head -1)
 total=$(sed -n 's/.* total="\([0-9]*\)".*/\1/p' <<<"$summary"); failed=$(sed -n 's/.* failed="\([0-9]*\)".*/\1/p' <<<"$summary")
 errors=$(sed -n 's/.* errors="\([0-9]*\)".*/\1/p' <<<"$summary"); skipped=$(sed -n 's/.* skipped="\([0-9]*\)".*/\1/p' <<<"$summary")
