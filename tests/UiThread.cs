@@ -81,7 +81,8 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
                     }
                     fileNameBox.Text = FileName;
                     FileName = null;
-                    accept.PerformClick();
+                    // after this tick, so that a message box the dialog shows is closed by the next one
+                    form.BeginInvoke(new Action(accept.PerformClick));
                 }
                 else if (form.GetType().Name.Contains("MessageBox"))
                 {

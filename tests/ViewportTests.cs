@@ -223,7 +223,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
         public void CancelStopsTheLoad()
         {
             Document doc = Drawings.New();
-            for (int i = 0; i < 400; i++)
+            for (int i = 0; i < 2000; i++)
             {
                 Solid3d box = new Solid3d();
                 box.CreateBox(1, 1, 1);
