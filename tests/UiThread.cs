@@ -15,9 +15,6 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
         public static List<string> Messages = new List<string>();
         // the file name the next open or save file dialog answers with (null: such a dialog is cancelled)
         public static string FileName;
-        // the file dialog open now and the ticks it has been seen for
-        private static Form m_Dialog;
-        private static int m_DialogTicks;
 
         public static void Run(Action action)
         {
@@ -77,13 +74,6 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
                 Button accept = Controls(form).OfType<Button>().FirstOrDefault(b => b.Text == "Open" || b.Text == "Save");
                 if (form.GetType().Name == "DialogForm" && accept != null && fileNameBox != null)
                 {
-                    // Mono's file dialog reads its folder on a worker thread, which fails if the dialog closes first
-                    m_DialogTicks = form == m_Dialog ? m_DialogTicks + 1 : 0;
-                    m_Dialog = form;
-                    if (m_DialogTicks < 5)
-                    {
-                        continue;
-                    }
                     if (FileName == null)
                     {
                         form.DialogResult = DialogResult.Cancel;
