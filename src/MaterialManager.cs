@@ -246,15 +246,15 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 					materialsFileName += materialFileExtension;
 				}
 
-				if (materialName != null && material_node != null)
-				{
-					DeleteMaterialNode(material_node.m_ElementIndex);
-				}
-
 				Node new_material_node = Node.LoadNodeTreeFromXmlFile(materialsFileName);
 				if (new_material_node == null)
 				{
 					return null;
+				}
+
+				if (materialName != null && material_node != null)
+				{
+					DeleteMaterialNode(material_node.m_ElementIndex);
 				}
 
 				// if the material is in the OctaneApi, import that tree and delete the one just loaded from file
@@ -427,12 +427,12 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 					string nodeName = node.m_PinName;
 					ElementIndex elementIndex = node.m_ElementIndex;
 					IntPtr octaneApiNode = node.m_OctaneApiNode;
-					DeleteMaterialNode(node.m_ElementIndex);
 					Node loadedNode = Node.LoadNodeTreeFromXmlFile(favouriteFileName);
 					if (loadedNode == null)
 					{
 						return;
 					}
+					DeleteMaterialNode(node.m_ElementIndex);
 					IntPtr rootApiMaterialNode = loadedNode.m_OctaneApiNode;
 					if (rootApiMaterialNode != IntPtr.Zero)
 					{
@@ -477,6 +477,8 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 			ElementIndex elementIndex = node.m_ElementIndex;
 
 			Node loadedNode = LoadNodesFromMaterialFile(nodeName, elementIndex);
+			if (loadedNode == null)
+				return;
 
 			ReplaceOctaneApiNode(octaneApiNode, loadedNode.m_OctaneApiNode);
 
@@ -518,10 +520,9 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 					material.Dispose();
 				}
 
-				AppendMaterialNode(loadedNode, elementIndex);
-
 				if (loadedNode != null)
 				{
+					AppendMaterialNode(loadedNode, elementIndex);
 					ReplaceOctaneApiNode(octaneApiNode, loadedNode.m_OctaneApiNode);
 					loadedNode.FillTreeView(m_TreeView);
 					Node.ClearNodeEditControls(m_NodeEditGroupBox);
@@ -588,6 +589,8 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
 					// load the new file over the node
 					loadedNode = LoadNodesFromMaterialFile(nodeName, elementIndex, saveFileDialog.FileName);
+					if (loadedNode == null)
+						return;
 					// replace the node tags
 					ReplaceOctaneApiNode(octaneApiNode, loadedNode.m_OctaneApiNode);
 				}

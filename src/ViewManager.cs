@@ -170,6 +170,13 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                     filepath = defaultsFolder + "\\rendertarget.xml";
                 }
 
+                Node loadNodeTreeFromXml = Node.LoadNodeTreeFromXmlFile(filepath);
+                if (loadNodeTreeFromXml == null)
+                {
+                    MessageBox.Show("Error loading XML file " + filepath + ". Pls delete this file and restart AutoCAD");
+                    return null;
+                }
+
                 if (viewName != null)
                 {
                     if (viewNode != null) DeleteViewNode(viewNode.m_ElementIndex);
@@ -181,13 +188,6 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                         m_DefaultRenderTargetNode.DeleteThisAndAllChildNodes();
                         m_DefaultRenderTargetNode = null;
                     }
-                }
-
-                Node loadNodeTreeFromXml = Node.LoadNodeTreeFromXmlFile(filepath);
-                if (loadNodeTreeFromXml == null)
-                {
-                    MessageBox.Show("Error loading XML file " + filepath + ". Pls delete this file and restart AutoCAD");
-                    return null;
                 }
 
                 IntPtr newApiNode = loadNodeTreeFromXml.m_OctaneApiNode;
@@ -335,6 +335,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             if (viewName == "default rendertarget") viewName = null;
             var viewId = node.m_ElementIndex;
             var loadedNode = LoadNodesFromViewFile(viewName, viewId);
+            if (loadedNode == null) return;
             RenderManager.SetCurrentRenderTarget(loadedNode);
             
             RecreateTree();
@@ -376,6 +377,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                 if (viewName.ToLower() == "default rendertarget") viewName = null;
                 var viewId = node.m_ElementIndex;
                 var loadedNode = LoadNodesFromViewFile(viewName, viewId, dlg.FileName);
+                if (loadedNode == null) return;
                 RenderManager.SetCurrentRenderTarget(loadedNode);
 
                 loadedNode.SetChangedFlag();
@@ -396,11 +398,12 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
         {
             StoreGeometrygroupApiNode();
             var node = m_TreeView.SelectedNode.Tag as Node;
+            var pastedOnRoot = m_TreeView.SelectedNode == m_TreeView.Nodes[0];
             node.PasteFromClipboard();
 
             node.SetChangedFlag();
             RecreateTree();
-            if(m_TreeView.SelectedNode == m_TreeView.Nodes[0])
+            if(pastedOnRoot)
             {
                 RestoreGeometrygroupApiNode();
             }

@@ -152,6 +152,56 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
         }
 
         [Fact]
+        public void AMissingDefaultOrFavouriteOrABrokenImportKeepsTheMaterial()
+        {
+            Open();
+            string broken = Path.Combine(Path.GetTempPath(), "material-tests-broken.xml");
+            File.WriteAllText(broken, "<not a material");
+            UiThread.Run(() =>
+            {
+                SetupForm form = UiManager.GetSetupForm();
+                Node red = Choose("Red Plastic");
+                MaterialManager.SaveToFavourites("Gone");
+                File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + MaterialManager.favouritesFolder, "Gone.xml"));
+                UiThread.Messages.Clear();
+
+                MaterialManager.MenuCommand_LoadFromDefault();
+                UiThread.FileName = broken;
+                MaterialManager.MenuCommand_Import();
+                form.favouritesComboBox.SelectedItem = "Gone";
+                Assert.Equal(3, UiThread.Messages.Count);
+                Assert.Same(red, MaterialManager.m_Materials[red.m_ElementIndex.m_MaterialIndex]);
+                Assert.Same(red, form.materialTreeView.Nodes[0].Tag);
+            });
+        }
+
+        [Fact]
+        public void APastedPackagedImageKeepsItsFileNameAndPackageApart()
+        {
+            Open();
+            string file = Path.Combine(Path.GetTempPath(), "material-tests-packaged.orbx");
+            File.WriteAllText(file, "<material type=\"16\"><pin name=\"diffuse\" type=\"34\" filename=\"/maps/wood.png\" package=\"/pkgs/wood.orbx\"/>" +
+                "<pin name=\"bump\" type=\"36\" filename=\"/maps/bump.png\"/></material>");
+            UiThread.Run(() =>
+            {
+                SetupForm form = UiManager.GetSetupForm();
+                Choose("Red Plastic");
+                UiThread.FileName = file;
+                MaterialManager.MenuCommand_LoadMaterialFromORBX();
+                Node loaded = (Node)form.materialTreeView.Nodes[0].Tag;
+                form.materialTreeView.SelectedNode = loaded.GetChildNode("diffuse").m_TreeNode;
+                MaterialManager.MenuCommand_Copy();
+                form.materialTreeView.SelectedNode = loaded.GetChildNode("bump").m_TreeNode;
+                MaterialManager.MenuCommand_Paste();
+
+                Node pasted = loaded.GetChildNode("bump");
+                Assert.Equal("/maps/wood.png", pasted.m_NodeValueString);
+                Assert.Equal("/pkgs/wood.orbx", pasted.m_Package);
+                Assert.Equal("/maps/wood.png", OctaneWrapper.GetStringAttribute(pasted.m_OctaneApiNode, "filename"));
+            });
+        }
+
+        [Fact]
         public void AnOrbxLoadReplacesTheMaterialInTheMeshPin()
         {
             ViewportTests.OpenViewport();

@@ -111,6 +111,29 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
         }
 
         [Fact]
+        public void AMissingDefaultOrABrokenImportKeepsTheCurrentSettings()
+        {
+            PaletteTests.Open();
+            string broken = Path.Combine(Path.GetTempPath(), "octane-broken-" + Guid.NewGuid() + ".xml");
+            File.WriteAllText(broken, "<not a render target");
+            UiThread.Run(() =>
+            {
+                File.Delete(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\OctaneRender for AutoCAD \\Defaults\\rendertarget.xml");
+                Type(Select("camera", "fov"), "42");
+                Node current = RenderManager.GetCurrentRenderTargetNode();
+                UiThread.Messages.Clear();
+
+                Menu("Load from Default");
+                UiThread.FileName = broken;
+                Menu("Import...");
+                Assert.Equal(2, UiThread.Messages.Count);
+                Assert.Same(current, RenderManager.GetCurrentRenderTargetNode());
+                Assert.Same(current, ViewManager.GetDefaultSceneRenderTargetNode());
+                Assert.Equal(42f, EngineFloat(Setting("camera", "fov")));
+            });
+        }
+
+        [Fact]
         public void SaveToViewBindsARenderTargetToTheViewAndDeleteFromViewRemovesIt()
         {
             PaletteTests.Open();
