@@ -1259,7 +1259,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
                 // Show file load dialog
                 OpenFileDialog dlg = new OpenFileDialog();
-                dlg.Filter = "Image Files|*.png;*.jpg;*.bmp;*.ies;*.tif;*.hdr;*.bmp,*.exr";
+                dlg.Filter = "Image Files|*.png;*.jpg;*.bmp;*.ies;*.tif;*.hdr;*.bmp;*.exr";
                 dlg.Title = "Select an Image File";
                 if (m_NodeValueString != "")
                 {
@@ -1270,6 +1270,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                 {
                     // Get file name
                     m_NodeValueString = dlg.FileName;
+                    m_Package = "";
 
                     // Reload texture map
                     if (m_OctaneApiNode != IntPtr.Zero &&
@@ -1301,7 +1302,6 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                 if (MessageBox.Show("This texture is in an ORBX package.  Do you want to replace it with a texture from your file system?", "Warning",
                                     MessageBoxButtons.YesNo) == DialogResult.Yes)
                 {
-                    m_Package = "";
                     LoadImageFileWithDialog();
                 }
             }
@@ -1382,6 +1382,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
                     CreateNodeEditControls(m_NodeEditGroupBox);
                 }
+                dlg.Dispose();
             }
             catch (Exception ex)
             {
@@ -1903,7 +1904,10 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
         public static void ClearNodeEditControls(GroupBox groupBox)
         {
+            Control[] controls = new Control[groupBox.Controls.Count];
+            groupBox.Controls.CopyTo(controls, 0);
             groupBox.Controls.Clear();
+            foreach (Control control in controls) control.Dispose();
         }
 
         public void CreateNodeEditControls(GroupBox groupBox)
@@ -2607,9 +2611,15 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
             string saveFileName = fileName;
             Stream streamWrite = File.Open(saveFileName, FileMode.Create);
-            XmlSerializer x = new XmlSerializer(nsArray.GetType());
-            x.Serialize(streamWrite, nsArray);
-            streamWrite.Close();
+            try
+            {
+                XmlSerializer x = new XmlSerializer(nsArray.GetType());
+                x.Serialize(streamWrite, nsArray);
+            }
+            finally
+            {
+                streamWrite.Close();
+            }
         }
 
         private static XmlReaderSettings CreateSafeXmlReaderSettings()
@@ -2623,32 +2633,37 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
         public static Node LoadNodeTreeFromXmlFile(String fileName)
         {
             Stream streamRead = File.Open(fileName, FileMode.Open);
-            NodeSerializerArrayContainer nsArray = new NodeSerializerArrayContainer();
-            XmlSerializer x = new XmlSerializer(nsArray.GetType());
-            nsArray = x.Deserialize(XmlReader.Create(streamRead, CreateSafeXmlReaderSettings())) as NodeSerializerArrayContainer;
-
             Node rootNode = null;
-            m_FatalErrorLoadingXML = false;
-
-            foreach (NodeSerializer ns in nsArray.NodeSerializerList)
+            try
             {
-                if (rootNode == null)
-                {
-                    rootNode = Node.CreateNodeFromNodeSerializerArray(null, ns);
-                }
-                else
-                {
-                    Node.CreateNodeFromNodeSerializerArray(rootNode, ns);
-                }
+                NodeSerializerArrayContainer nsArray = new NodeSerializerArrayContainer();
+                XmlSerializer x = new XmlSerializer(nsArray.GetType());
+                nsArray = x.Deserialize(XmlReader.Create(streamRead, CreateSafeXmlReaderSettings())) as NodeSerializerArrayContainer;
 
-                if (m_FatalErrorLoadingXML)
+                m_FatalErrorLoadingXML = false;
+
+                foreach (NodeSerializer ns in nsArray.NodeSerializerList)
                 {
-                    rootNode = null;
-                    break;
+                    if (rootNode == null)
+                    {
+                        rootNode = Node.CreateNodeFromNodeSerializerArray(null, ns);
+                    }
+                    else
+                    {
+                        Node.CreateNodeFromNodeSerializerArray(rootNode, ns);
+                    }
+
+                    if (m_FatalErrorLoadingXML)
+                    {
+                        rootNode = null;
+                        break;
+                    }
                 }
             }
-
-            streamRead.Close();
+            finally
+            {
+                streamRead.Close();
+            }
             return rootNode;
         }
 
@@ -3113,6 +3128,12 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                 m_NodeValueFloat4 = m_ClipboardNodes.NodeSerializerList[0].NodeValueFloat4;
                 m_NodeValueInt3 = m_ClipboardNodes.NodeSerializerList[0].NodeValueInt3;
                 m_NodeValueString = m_ClipboardNodes.NodeSerializerList[0].NodeValueString;
+                m_Package = "";
+                if (m_NodeValueString != null && m_NodeValueString.Contains(PKG_STRING))
+                {
+                    m_Package = m_NodeValueString.Substring(m_NodeValueString.IndexOf(PKG_STRING) + 4);
+                    m_NodeValueString = m_NodeValueString.Substring(0, m_NodeValueString.IndexOf(PKG_STRING));
+                }
 
                 m_NodeReferenceNumber = m_ClipboardNodes.NodeSerializerList[0].NodeReferenceNumber;
 

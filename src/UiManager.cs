@@ -177,6 +177,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin {
         }
 
         public static void RefreshRenderBitmap() {
+            if (m_ScaledRenderBitmap != null) m_ScaledRenderBitmap.Dispose();
             m_ScaledRenderBitmap = (Bitmap)m_FullSizeRenderBitmap.Clone();
 
             //draw image resized
@@ -211,6 +212,8 @@ namespace Cysarel.OctaneRender.AutoCADPlugin {
             if (fullWidth != lockedWidth) {
                 g.FillRectangle(brush, lockedWidth, 0, fullWidth - lockedWidth, imageHeight);
             }
+            g.Dispose();
+            brush.Dispose();
             ViewportForm.DrawRenderRegion(m_ScaledRenderBitmap);
             GetViewportForm().pictureBox1.Image = m_ScaledRenderBitmap;
         }
