@@ -186,7 +186,8 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                                         // Count surfaces
                                         if (
                                             (obj is Surface) ||
-                                            (obj is NurbSurface)
+                                            (obj is NurbSurface) ||
+                                            (obj is Face)
                                             )
                                         {
                                             m_NumSceneObjects++;
@@ -245,8 +246,13 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
         {
             try
             {
-                // Iterate through objects in block
-                foreach(ObjectId objectId in m_BlockReferenceDictionary[blockId])
+                // Iterate through objects in block (a block without entities has no entry)
+                List<ObjectId> objectIds;
+                if (!m_BlockReferenceDictionary.TryGetValue(blockId, out objectIds))
+                {
+                    return;
+                }
+                foreach(ObjectId objectId in objectIds)
                 {
                     if (m_AbortLoad)
                     {
@@ -358,7 +364,8 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                                 }
                                 else if (pentface != null)
                                 {
-                                    ProcessPolyFaceMesh(pentface);
+                                    // the mesh in the database: its vertices and face records are opened by id
+                                    ProcessPolyFaceMesh((PolyFaceMesh)ent);
                                 }
                                 else if (polyMesh != null)
                                 {
@@ -425,7 +432,8 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
             m_ObjectMesh = OctaneWrapper.CreateObjectMesh();
 
-            Document document = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
+            // the drawing loaded, whichever is active now
+            Document document = m_Document;
             Database database = document.Database;
 
             m_LoadStage = 2;
@@ -470,6 +478,11 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             OctaneWrapper.SetPolyUvwIndices(m_ObjectMesh, ref m_PolyUvwIndices[0], m_PolygonVertexIndex);
             OctaneWrapper.SetPolyMaterialIndices(m_ObjectMesh, ref m_PolyMaterialIndices[0], m_PolygonIndex);
             OctaneWrapper.SetMaterialNames(m_ObjectMesh, ref materialNames[0], _materials.Count);
+            // the engine has copied the names
+            foreach (IntPtr materialName in materialNames)
+            {
+                Marshal.FreeHGlobal(materialName);
+            }
 
             UiManager.GetSetupForm().SetStatusText("Voxelizing. Pls wait...");
             OctaneWrapper.EvaluateMesh(m_ObjectMesh);
@@ -666,14 +679,16 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                 // Get material
                 int materialIndex = GetMaterialIndex(polyFaceMesh);
 
-                foreach (object obj in polyFaceMesh)
+                // Enumeration yields the ids of the vertices and face records
+                foreach (ObjectId id in polyFaceMesh)
                 {
+                    DBObject obj = m_Transaction.GetObject(id, OpenMode.ForRead);
                     //Get vertices
                     if (obj is PolyFaceMeshVertex)
                     {
                         PolyFaceMeshVertex vertex = (PolyFaceMeshVertex)obj;
                         
-                        Point3d position = vertex.Position;
+                        Point3d position = vertex.Position.TransformBy(m_CurrentBlockTransform);
                         m_Vertices[m_VertexIndex] = HostManager.ConvertAxis(
                             position.X * HostManager.UnitScale, position.Y * HostManager.UnitScale, position.Z * HostManager.UnitScale);
 
@@ -691,7 +706,8 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
                         for (short i = 0; i < 4; i++)
                         {
-                            short vertexIndex = face.GetVertexAt(i);
+                            // negative where the edge from this vertex is invisible
+                            int vertexIndex = Math.Abs((int)face.GetVertexAt(i));
                             if (vertexIndex != 0)
                             {
                                 vertexNum++;
@@ -782,6 +798,11 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                 {
                     foreach (BrepFace face in brep.Faces)
                     {
+                        if (m_AbortLoad)
+                        {
+                            break;
+                        }
+
                         double rad = 1.0;
                         bool sideOnAxis = false;
                         bool bandedSurface = false;
@@ -864,6 +885,11 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                                     // Extract mesh info
                                     foreach (Element2d element in m.Element2ds)
                                     {
+                                        if (m_AbortLoad)
+                                        {
+                                            break;
+                                        }
+
                                         int connectedPolyVertIndex = 0;
 
                                         Element2dNodeEnumerator nodeEnumerator = element.Nodes.GetEnumerator();
@@ -1027,6 +1053,10 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 					{
 						if (count == 0)
 						{
+							if (m_AbortLoad)
+							{
+								break;
+							}
 							m_VerticesPerPoly[m_PolygonIndex] = subDividedFaceArray[j];
 							m_PolyMaterialIndices[m_PolygonIndex] = materialIndex;
 							m_PolygonIndex++;

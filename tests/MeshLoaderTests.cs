@@ -21,9 +21,11 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
             public bool Aborted;
         }
 
+        // loads the drawing; no exception may reach the load's own handler (a message box "Exception in ...")
         private static Mesh Load(Document doc)
         {
             Mesh mesh = null;
+            int messages = UiThread.Messages.Count;
             UiThread.Run(() =>
             {
                 OctaneMeshLoader loader = new OctaneMeshLoader(doc);
@@ -43,7 +45,21 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
                     Aborted = loader.m_AbortLoad
                 };
             });
+            Assert.DoesNotContain(UiThread.Messages.Skip(messages), m => m.StartsWith("Exception"));
             return mesh;
+        }
+
+        // the unit square as a polyface mesh: a quad, and a triangle whose last edge is invisible (negative vertex index)
+        private static void AddPolyFaces(Document doc, ObjectId mesh)
+        {
+            using (Transaction tr = doc.TransactionManager.StartTransaction())
+            {
+                PolyFaceMesh pfm = (PolyFaceMesh)tr.GetObject(mesh, OpenMode.ForWrite);
+                foreach (Point3d p in new[] { new Point3d(0, 0, 0), new Point3d(1, 0, 0), new Point3d(1, 1, 0), new Point3d(0, 1, 0) }) pfm.AppendVertex(new PolyFaceMeshVertex(p));
+                pfm.AppendFaceRecord(new FaceRecord(1, 2, 3, 4));
+                pfm.AppendFaceRecord(new FaceRecord(1, 3, -4, 0));
+                tr.Commit();
+            }
         }
 
         [Fact]
@@ -64,17 +80,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
                 ObjectId material = Drawings.Material(doc, "Steel", new EntityColor(100, 100, 100));
                 Entity entity = kind.Item2();
                 ObjectId id = Drawings.Add(doc, entity, material: material);
-                if (entity is PolyFaceMesh)
-                {
-                    using (Transaction tr = doc.TransactionManager.StartTransaction())
-                    {
-                        PolyFaceMesh pfm = (PolyFaceMesh)tr.GetObject(id, OpenMode.ForWrite);
-                        foreach (Point3d p in new[] { new Point3d(0, 0, 0), new Point3d(1, 0, 0), new Point3d(1, 1, 0), new Point3d(0, 1, 0) }) pfm.AppendVertex(new PolyFaceMeshVertex(p));
-                        pfm.AppendFaceRecord(new FaceRecord(1, 2, 3, 4));
-                        pfm.AppendFaceRecord(new FaceRecord(1, 3, 4, 0));
-                        tr.Commit();
-                    }
-                }
+                if (entity is PolyFaceMesh) AddPolyFaces(doc, id);
 
                 Mesh mesh = Load(doc);
 
@@ -104,6 +110,12 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
                         Assert.InRange(Math.Sqrt(normal.x * normal.x + normal.y * normal.y + normal.z * normal.z), 0.99, 1.01);
                     }
                 }
+                if (entity is PolyFaceMesh)
+                {
+                    // the triangle's vertices: 1, 3 and 4 (given as -4)
+                    Assert.Equal(new[] { 4, 3 }, mesh.VerticesPerPoly.Take(2));
+                    Assert.Equal(new[] { 0, 1, 2, 3, 0, 2, 3 }, mesh.PolyVertexIndices.Take(7));
+                }
                 if (entity is Face)
                 {
                     Assert.Equal(new[] { 0f, 1f, 0f }, new[] { mesh.NormalArray[0].x, mesh.NormalArray[0].y, mesh.NormalArray[0].z });
@@ -116,13 +128,16 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
         public void BlockReferencesApplyTheirTransform()
         {
             Document doc = Drawings.New();
+            // a reference to an empty block first: it adds nothing and the load goes on
+            Drawings.Add(doc, new BlockReference(new Point3d(0, 0, 0), Drawings.Block(doc, "Empty")));
             ObjectId block = Drawings.Block(doc, "Tile");
             Drawings.Add(doc, Drawings.Square(0, 0, 1), block: block);
+            AddPolyFaces(doc, Drawings.Add(doc, new PolyFaceMesh(), block: block));
             Drawings.Add(doc, new BlockReference(new Point3d(10, 20, 0), block));
 
             Mesh mesh = Load(doc);
 
-            Assert.Equal(1, mesh.Polygons);
+            Assert.Equal(3, mesh.Polygons);
             Assert.All(mesh.VertexArray.Take(mesh.Vertices), v => Assert.InRange(v.x, 10f, 11f));
             Assert.All(mesh.VertexArray.Take(mesh.Vertices), v => Assert.InRange(v.z, -21f, -20f));
         }

@@ -228,7 +228,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    // Enumerates its vertices and face records, in the order they were appended.
+    // Enumerates the ObjectIds of its vertices and face records, in the order they were appended, as AutoCAD does for a mesh
+    // in a database; the parts of a copy outside any database (GetTransformedCopy's) have no ids here: ObjectId.Null.
     public class PolyFaceMesh : Entity, IEnumerable
     {
         private List<Vertex> m_Parts = new List<Vertex>();
@@ -245,7 +246,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public IEnumerator GetEnumerator()
         {
-            return m_Parts.GetEnumerator();
+            return m_Parts.Select(p => p.Id).ToList().GetEnumerator();
         }
 
         private ObjectId Append(Vertex part)
