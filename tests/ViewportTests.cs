@@ -161,8 +161,10 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
             UiThread.Run(() =>
             {
                 Bitmap image = Image();
+                System.Drawing.Image before = UiManager.GetViewportForm().pictureBox1.Image;
                 UiManager.GetViewportForm().zoomComboBox.SelectedIndex = 2;
                 Bitmap shown = (Bitmap)UiManager.GetViewportForm().pictureBox1.Image;
+                Assert.Throws<ArgumentException>(() => before.Width); // the image shown before is released
                 Assert.True(IsRed(shown.GetPixel(image.Width / 4, image.Height / 4)));
                 Assert.Equal(image.GetPixel(4, 4), shown.GetPixel(2, 2));
                 Assert.Equal(UiManager.GetSetupForm().BackColor.ToArgb(), shown.GetPixel(image.Width * 3 / 4, image.Height * 3 / 4).ToArgb());
