@@ -54,10 +54,11 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             viewport = o as ViewportTableRecord;
             m_SunOn = false;
 
-            ObjectId sunId = viewport.SunId;
+            // in paper space the active viewport is a Viewport entity
+            ObjectId sunId = viewport != null ? viewport.SunId : ((Autodesk.AutoCAD.DatabaseServices.Viewport)o).SunId;
             Autodesk.AutoCAD.DatabaseServices.Sun sun = null;
             if (sunId.IsValid) {
-                sun = viewport.SunId.GetObject(OpenMode.ForRead, false) as Autodesk.AutoCAD.DatabaseServices.Sun;
+                sun = sunId.GetObject(OpenMode.ForRead, false) as Autodesk.AutoCAD.DatabaseServices.Sun;
 
                 if (sun != null && sun.IsOn) {
                     m_SunDirection = sun.SunDirection;
@@ -69,7 +70,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             m_UpDirection = new Vector3d(0.0, 1.0, 0.0);
             m_LensLengthMillimeters = view.LensLength;
 
-            viewport.Dispose();
+            ((DBObject)o).Dispose();
             view.Dispose();
         }
 
@@ -92,12 +93,12 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                     object o = viewportId.GetObject(OpenMode.ForRead, false);
 
                     viewport = o as ViewportTableRecord;
-                    if (viewport != null) {
+                    if (viewport != null || o is Autodesk.AutoCAD.DatabaseServices.Viewport) {
 
-                        ObjectId sunId = viewport.SunId;
+                        ObjectId sunId = viewport != null ? viewport.SunId : ((Autodesk.AutoCAD.DatabaseServices.Viewport)o).SunId;
 
                         if (sunId.IsValid) {
-                            Autodesk.AutoCAD.DatabaseServices.Sun sun = viewport.SunId.GetObject(OpenMode.ForRead, false) as Autodesk.AutoCAD.DatabaseServices.Sun;
+                            Autodesk.AutoCAD.DatabaseServices.Sun sun = sunId.GetObject(OpenMode.ForRead, false) as Autodesk.AutoCAD.DatabaseServices.Sun;
 
                             if ( sun != null ) {
                                 if (sun.IsOn) {
@@ -112,7 +113,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                                     }
                             }
                         }
-                        viewport.Dispose();
+                        ((DBObject)o).Dispose();
                     }
 
                     if (m_TargetPosition != target || m_ViewDirection != viewDirection) {

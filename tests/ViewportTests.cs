@@ -120,6 +120,14 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
                 // AutoCAD (x, y, z) is Octane (x, z, -y); the target is (0, 0, 1)
                 Assert.Equal(new Float4(-10, 13, 10, 0), Camera("pos").m_NodeValueFloat4);
                 Assert.Equal(new Float4(0, 1, 0, 0), Camera("target").m_NodeValueFloat4);
+
+                // in a layout (paper space) the active viewport is a Viewport entity
+                ViewTableRecord view = doc.Editor.GetCurrentView();
+                view.IsPaperspaceView = true;
+                view.ViewDirection = new Vector3d(-10, 10, 12);
+                doc.Editor.SetCurrentView(view);
+                UiThread.Pump(500);
+                Assert.Equal(new Float4(-10, 13, -10, 0), Camera("pos").m_NodeValueFloat4);
                 UiManager.CloseViewport();
             });
         }

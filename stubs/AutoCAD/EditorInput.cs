@@ -61,9 +61,18 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public Matrix3d CurrentUserCoordinateSystem { get; set; }
 
+        // In paper space AutoCAD's active viewport is a Viewport entity, not a ViewportTableRecord.
         public ObjectId ActiveViewportId
         {
-            get { return m_Document.Database.m_ActiveViewport.Id; }
+            get
+            {
+                if (m_PaperspaceView && m_PaperspaceViewport == null)
+                {
+                    m_PaperspaceViewport = new Viewport();
+                    m_Document.Database.Add(m_PaperspaceViewport, null);
+                }
+                return m_PaperspaceView ? m_PaperspaceViewport.Id : m_Document.Database.m_ActiveViewport.Id;
+            }
         }
 
         // A copy of the active viewport's view; its Id is the active viewport's.
@@ -91,6 +100,7 @@ namespace Autodesk.AutoCAD.EditorInput
         }
 
         private bool m_PaperspaceView;
+        private Viewport m_PaperspaceViewport;
 
         public PromptSelectionResult SelectImplied()
         {

@@ -141,6 +141,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
     }
 
+    // A layout's viewport; this one has no sun of its own.
+    public class Viewport : Entity
+    {
+        public ObjectId SunId
+        {
+            get { return ObjectId.Null; }
+        }
+    }
+
     public class BlockReference : Entity
     {
         private Matrix3d m_Transform;
