@@ -19,6 +19,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
         private Vector3d m_ViewDirection;
         private Point3d m_TargetPosition;
         private Vector3d m_UpDirection;
+        private double m_ViewTwist;
         private bool m_Perspective;
         private double m_LensLengthMillimeters;
         private Vector3d m_SunDirection;
@@ -67,7 +68,11 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             }
 
             m_Perspective = view.PerspectiveEnabled;
-            m_UpDirection = new Vector3d(0.0, 1.0, 0.0);
+            // the y axis of the view's eye coordinates, turned by the view's twist, in Octane's axes
+            Vector3d up = Vector3d.YAxis.TransformBy(Matrix3d.Rotation(-view.ViewTwist, m_ViewDirection, m_TargetPosition) * Matrix3d.PlaneToWorld(m_ViewDirection));
+            ApiVector convertedUp = HostManager.ConvertAxis(up.X, up.Y, up.Z);
+            m_UpDirection = new Vector3d(convertedUp.x, convertedUp.y, convertedUp.z);
+            m_ViewTwist = view.ViewTwist;
             m_LensLengthMillimeters = view.LensLength;
 
             ((DBObject)o).Dispose();
@@ -116,7 +121,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                         ((DBObject)o).Dispose();
                     }
 
-                    if (m_TargetPosition != target || m_ViewDirection != viewDirection) {
+                    if (m_TargetPosition != target || m_ViewDirection != viewDirection || m_ViewTwist != view.ViewTwist) {
                         UpdateValues(tr);
                         cameraChanged = true;
                     }

@@ -567,6 +567,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d ViewDirection { get; set; }
         public bool PerspectiveEnabled { get; set; }
         public double LensLength { get; set; }
+        public double ViewTwist { get; set; }
 
         public ObjectId SunId
         {

@@ -84,6 +84,7 @@ namespace Autodesk.AutoCAD.EditorInput
             view.ViewDirection = viewport.ViewDirection;
             view.PerspectiveEnabled = viewport.PerspectiveEnabled;
             view.LensLength = viewport.LensLength;
+            view.ViewTwist = viewport.ViewTwist;
             view.IsPaperspaceView = m_PaperspaceView;
             view.m_IdOf = viewport;
             return view;
@@ -96,6 +97,7 @@ namespace Autodesk.AutoCAD.EditorInput
             viewport.ViewDirection = value.ViewDirection;
             viewport.PerspectiveEnabled = value.PerspectiveEnabled;
             viewport.LensLength = value.LensLength;
+            viewport.ViewTwist = value.ViewTwist;
             m_PaperspaceView = value.IsPaperspaceView;
         }
 

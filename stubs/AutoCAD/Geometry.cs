@@ -102,6 +102,11 @@ namespace Autodesk.AutoCAD.Geometry
             get { return Math.Sqrt(X * X + Y * Y + Z * Z); }
         }
 
+        public static Vector3d YAxis
+        {
+            get { return new Vector3d(0, 1, 0); }
+        }
+
         public Vector3d MultiplyBy(double f)
         {
             return new Vector3d(X * f, Y * f, Z * f);
@@ -198,6 +203,15 @@ namespace Autodesk.AutoCAD.Geometry
                 0, 0, 0, 1 });
             Vector3d o = new Vector3d(center.X, center.Y, center.Z);
             return Displacement(o) * r * Displacement(o.MultiplyBy(-1));
+        }
+
+        // The plane's coordinate system to world: its x axis by AutoCAD's arbitrary axis algorithm, its z axis the normal.
+        public static Matrix3d PlaneToWorld(Vector3d normal)
+        {
+            Vector3d z = normal.GetNormal();
+            Vector3d x = (Math.Abs(z.X) < 1.0 / 64 && Math.Abs(z.Y) < 1.0 / 64 ? new Vector3d(0, 1, 0) : new Vector3d(0, 0, 1)).CrossProduct(z).GetNormal();
+            Vector3d y = z.CrossProduct(x);
+            return new Matrix3d(new double[] { x.X, y.X, z.X, 0, x.Y, y.Y, z.Y, 0, x.Z, y.Z, z.Z, 0, 0, 0, 0, 1 });
         }
 
         public Matrix3d PostMultiplyBy(Matrix3d rightSide)
