@@ -995,8 +995,8 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                                 pDict.SetAt(m_MaterialSavePrefix + SaveMaterialId.ToString(), pXREC);
                                 documentTransaction.AddNewlyCreatedDBObject(pXREC, true);
                             }
+                            SaveMaterialId++;
                         }
-                        SaveMaterialId++;
                     }
 
 
@@ -1063,8 +1063,8 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                             pDict.SetAt(m_ViewSavePrefix + SaveMaterialId.ToString(), pXREC);
                             documentTransaction.AddNewlyCreatedDBObject(pXREC, true);
                             }
+                            SaveMaterialId++;
                         }
-                        SaveMaterialId++;
                     }
 
 

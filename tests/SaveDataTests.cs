@@ -137,6 +137,23 @@ namespace Cysarel.OctaneRender.AutoCADPlugin.Tests
         }
 
         [Fact]
+        public void AMaterialOrViewWithoutAnIdLeavesNoGapInTheRecordNumbers()
+        {
+            Document doc = PaletteTests.Open();
+            UiThread.Run(() =>
+            {
+                Node unbound = new Node(OctaneNodeType.NODETYPE_UNKNOWN, "unbound", null) { m_ElementIndex = new ElementIndex(ObjectId.Null) };
+                MaterialElementManager.m_Materials[ObjectId.Null] = unbound;
+                ViewElementManager.m_Views[doc.Database.ViewTableId] = unbound; // not under Null: Save to View would take that for its own
+                Material("Red Plastic", true);
+                ViewManager.MenuCommand_SaveToView();
+                doc.Database.Save();
+                Assert.Contains("Red Plastic", RecordText(doc, "OctaneMaterial0"));
+                Assert.NotEqual(ObjectId.Null, Record(doc, "OctaneView0"));
+            });
+        }
+
+        [Fact]
         public void SwitchingDrawingsMovesTheOpenPaletteAndEachSaveWritesOnlyItsOwnDrawingsData()
         {
             Document b = Drawings.New();
