@@ -868,6 +868,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
         /// </summary>
         public static void SaveAllOctaneInfoToSceneSaveData()
         {
+            DocumentLock documentLock = null;
             try
             {
                 if (m_CurrentDocument == null)
@@ -878,7 +879,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
                 StatusForm statusForm = new StatusForm("Saving Materials.  Please Wait...");
 
-                DocumentLock documentLock = m_CurrentDocument.LockDocument();
+                documentLock = m_CurrentDocument.LockDocument();
 
                 ObjectId linkDictId = ObjectId.Null;
 
@@ -1091,12 +1092,18 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                     documentTransaction.Commit();
                 }
 
-                documentLock.Dispose();
                 statusForm.Hide();
             }
             catch (Exception ex)
             {
                 UiManager.DisplayException("SaveAllOctaneInfoToSceneSaveData", ex);
+            }
+            finally
+            {
+                if (documentLock != null)
+                {
+                    documentLock.Dispose();
+                }
             }
         }
 
