@@ -349,7 +349,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                             }
                         }
                     }
-                    materialDictionary.Dispose();
+                    layerTable.Dispose();
 
                     transaction.Commit();
                 }
