@@ -285,7 +285,13 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
         public void PopulateCudaDevices()
         {
+            Control[] oldControls = new Control[m_DevicesPanel.Controls.Count];
+            m_DevicesPanel.Controls.CopyTo(oldControls, 0);
             m_DevicesPanel.Controls.Clear();
+            foreach (Control oldControl in oldControls)
+            {
+                oldControl.Dispose();
+            }
             int nDevices = OctaneWrapper.GetDeviceCount();
             m_CudaCheckBoxes = new CheckBox[nDevices];
             m_CudaPriorityCheckBoxes = new CheckBox[nDevices];
