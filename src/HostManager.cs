@@ -180,16 +180,16 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             {
                 OctaneMaterial = OctaneWrapper.CreateNode(18);
                 OctaneWrapper.SetName(OctaneMaterial, material.Name);
-                IntPtr pin1 = OctaneWrapper.GetPinNodeByName(OctaneMaterial, "fake_shadows");
-                OctaneWrapper.SetInt3Param(pin1, 0, new Int3(1, 0, 0));
+                IntPtr fakeShadowsPin = OctaneWrapper.GetPinNodeByName(OctaneMaterial, "fake_shadows");
+                OctaneWrapper.SetInt3Param(fakeShadowsPin, 0, new Int3(1, 0, 0));
             }
             else
             {
                 OctaneMaterial = OctaneWrapper.CreateNode(16);
                 OctaneWrapper.SetName(OctaneMaterial, material.Name);
 
-                IntPtr speculardoublepin = OctaneWrapper.GetPinNodeByName(OctaneMaterial, "specular");
-                OctaneWrapper.SetFloat4Param(speculardoublepin, 0, new Float4((float)(UiManager.GetConfiguration().m_ConfigurationData.DefaultSpecular), 0, 0, 0));
+                IntPtr specularPin = OctaneWrapper.GetPinNodeByName(OctaneMaterial, "specular");
+                OctaneWrapper.SetFloat4Param(specularPin, 0, new Float4((float)(UiManager.GetConfiguration().m_ConfigurationData.DefaultSpecular), 0, 0, 0));
                 IntPtr roughness = OctaneWrapper.GetPinNodeByName(OctaneMaterial, "roughness");
                 OctaneWrapper.SetFloat4Param(roughness, 0, new Float4((float)(1.0 - material.Specular.Gloss), 0, 0, 0));
 
@@ -203,10 +203,10 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                 // get any diffuse file path:
                 string fileName = "";
                 MaterialDiffuseComponent MatDifComp = material.Diffuse;
-                ImageFileTexture MatMap = MatDifComp.Map.Texture as ImageFileTexture;
-                if (MatMap != null)
+                ImageFileTexture diffuseTexture = MatDifComp.Map.Texture as ImageFileTexture;
+                if (diffuseTexture != null)
                 {
-                        fileName = MatMap.SourceFileName;
+                        fileName = diffuseTexture.SourceFileName;
                 }
 
                 if (fileName != "")
@@ -222,28 +222,28 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                 }
                 else
                 {
-                    IntPtr diffuseIMapNode = OctaneWrapper.CreateInternalNode(OctaneMaterial, "diffuse", (int)Node.Type.NT_RGB);
+                    IntPtr diffuseColorNode = OctaneWrapper.CreateInternalNode(OctaneMaterial, "diffuse", (int)Node.Type.NT_RGB);
                     MaterialDiffuseComponent DifComp = material.Diffuse;
                     EntityColor col = DifComp.Color.Color;
                     Float4 correctedDiffuse = Node.ConvertRgbToLinear(new Float4(((float)col.Red) / 255.0f, ((float)material.Diffuse.Color.Color.Green) / 255.0f, ((float)material.Diffuse.Color.Color.Blue) / 255.0f, 0.0f));
-                    OctaneWrapper.SetFloat4Param(diffuseIMapNode, 0, correctedDiffuse);
+                    OctaneWrapper.SetFloat4Param(diffuseColorNode, 0, correctedDiffuse);
                 }
 
                 fileName = "";
-                ImageFileTexture BumpComp = material.Bump.Texture as ImageFileTexture;
-                if (BumpComp != null)
+                ImageFileTexture bumpTexture = material.Bump.Texture as ImageFileTexture;
+                if (bumpTexture != null)
                 {
-                        fileName = BumpComp.SourceFileName;
+                        fileName = bumpTexture.SourceFileName;
                 }
                 if (fileName != "")
                 {
-                    IntPtr diffuseIMapNode = OctaneWrapper.CreateInternalNode(OctaneMaterial, "bump", (int)Node.Type.NT_TEX_FLOAT);
-                    OctaneWrapper.SetStringAttribute(diffuseIMapNode, "filename", fileName);
-                    IntPtr pin = OctaneWrapper.GetPinNodeByName(diffuseIMapNode, "power");
+                    IntPtr bumpMapNode = OctaneWrapper.CreateInternalNode(OctaneMaterial, "bump", (int)Node.Type.NT_TEX_FLOAT);
+                    OctaneWrapper.SetStringAttribute(bumpMapNode, "filename", fileName);
+                    IntPtr pin = OctaneWrapper.GetPinNodeByName(bumpMapNode, "power");
                     OctaneWrapper.SetFloat4Param(pin, 0, new Float4(1, 0, 0, 0));
-                    IntPtr gamma = OctaneWrapper.GetPinNodeByName(diffuseIMapNode, "gamma");
+                    IntPtr gamma = OctaneWrapper.GetPinNodeByName(bumpMapNode, "gamma");
                     OctaneWrapper.SetFloat4Param(gamma, 0, new Float4(1, 0, 0, 0));
-                    IntPtr transformNode = OctaneWrapper.CreateInternalNode(diffuseIMapNode, "transform", (int)Node.Type.NT_TRANSFORM);
+                    IntPtr transformNode = OctaneWrapper.CreateInternalNode(bumpMapNode, "transform", (int)Node.Type.NT_TRANSFORM);
 
                     IntPtr scaleNode = OctaneWrapper.CreateInternalNode(transformNode, "scale", (int)Node.Type.NT_FLOAT);
                     OctaneWrapper.SetFloat4Param(scaleNode, 0, new Float4(1, 1, 0, 0));
@@ -264,9 +264,9 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             IntPtr OctaneMaterial = OctaneWrapper.CreateNode(16);
             OctaneWrapper.SetName(OctaneMaterial, layer.Name);
 
-            IntPtr diffuseIMapNode = OctaneWrapper.CreateInternalNode(OctaneMaterial, "diffuse", (int)Node.Type.NT_RGB);
+            IntPtr diffuseColorNode = OctaneWrapper.CreateInternalNode(OctaneMaterial, "diffuse", (int)Node.Type.NT_RGB);
             Float4 correctedDiffuse = Node.ConvertRgbToLinear(new Float4(((float)layer.Color.ColorValue.R) / 255.0f, ((float)layer.Color.ColorValue.G) / 255.0f, ((float)layer.Color.ColorValue.B) / 255.0f, 0.0f));
-            OctaneWrapper.SetFloat4Param(diffuseIMapNode, 0, correctedDiffuse);
+            OctaneWrapper.SetFloat4Param(diffuseColorNode, 0, correctedDiffuse);
 
             Node newMaterialNode = Node.CreateNodesFromOctaneApiNodes(OctaneMaterial, layer.Name, null);
             return newMaterialNode;
@@ -297,7 +297,6 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                 using (transaction)
                 {
                     DBDictionary materialDictionary = transaction.GetObject(m_CurrentDocument.Database.MaterialDictionaryId, OpenMode.ForRead) as DBDictionary;
-                    int materialDictionaryEntryCount = materialDictionary.Count;
                     foreach (DBDictionaryEntry dbDictionaryEntry in materialDictionary)
                     {
                         ObjectId materialId = dbDictionaryEntry.Value;
@@ -598,7 +597,6 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
                 StoreCurrentDocument();
 
-                Editor editor = m_CurrentDocument.Editor;
                 Transaction transaction = m_CurrentDocument.Database.TransactionManager.StartTransaction();
 
                 using (transaction)
@@ -647,8 +645,8 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                                 Node myNode = Node.LoadNodeTreeFromXmlString(XmlSerializedString);
                                 myNode.CreateOctaneApiNodesForAllPins();
 
-                                IntPtr octaneApiMaterialNode = myNode.m_OctaneApiNode;
-                                if (octaneApiMaterialNode != IntPtr.Zero)
+                                IntPtr octaneApiRenderTargetNode = myNode.m_OctaneApiNode;
+                                if (octaneApiRenderTargetNode != IntPtr.Zero)
                                 {
 
                                     // delete the existing octane net tree of the rendertarget node:
@@ -657,7 +655,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
                                     // create the new nodes tree:
 
-                                    myNode = Node.CreateNodesFromOctaneApiNodes(octaneApiMaterialNode, "default rendertarget", null);
+                                    myNode = Node.CreateNodesFromOctaneApiNodes(octaneApiRenderTargetNode, "default rendertarget", null);
                                     myNode.m_ElementIndex = GetProjectBrowserElement();
 
                                     ViewManager.m_DefaultRenderTargetNode = myNode;
@@ -703,9 +701,9 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
                                     // get element id:
                                     pValue = pArray[1];
-                                    ObjectId viewElementIndex = (ObjectId)pValue.Value;
+                                    ObjectId materialElementId = (ObjectId)pValue.Value;
 
-                                    if(!viewElementIndex.IsNull)
+                                    if(!materialElementId.IsNull)
                                     {
                                         Node myNode = Node.LoadNodeTreeFromXmlString(XmlSerializedString);
                                         if (myNode != null)
@@ -721,7 +719,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
                                                 // create the new nodes tree:
                                                 myNode = Node.CreateNodesFromOctaneApiNodes(octaneApiMaterialNode, name, null);
-                                                myNode.m_ElementIndex = new ElementIndex(viewElementIndex);
+                                                myNode.m_ElementIndex = new ElementIndex(materialElementId);
                                                 MaterialManager.AppendMaterialNode(myNode, myNode.m_ElementIndex);
                                             }
                                         }
@@ -778,15 +776,15 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                                     {
                                         Node viewNode = Node.LoadNodeTreeFromXmlString(XmlSerializedString);
                                         viewNode.CreateOctaneApiNodesForAllPins();
-                                        IntPtr octaneApiMaterialNode = viewNode.m_OctaneApiNode;
+                                        IntPtr octaneApiViewNode = viewNode.m_OctaneApiNode;
                                         String name = viewNode.m_PinName;
 
 
-                                        if (octaneApiMaterialNode != IntPtr.Zero)
+                                        if (octaneApiViewNode != IntPtr.Zero)
                                         {
                                             viewNode.DeleteThisAndAllChildNodes();
 
-                                            viewNode = Node.CreateNodesFromOctaneApiNodes(octaneApiMaterialNode, name, null);
+                                            viewNode = Node.CreateNodesFromOctaneApiNodes(octaneApiViewNode, name, null);
                                             viewNode.m_ElementIndex = new ElementIndex(viewElementIndex);
                                             ViewManager.AppendViewNode(viewNode, viewNode.m_ElementIndex);
                                         }
@@ -1212,19 +1210,19 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                 //get files of subdirectory from special local application data folder
                 setupForm.favouritesComboBox.Items.Clear();
 
-                string _directoryPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
-                _directoryPath += @"\OctaneRender for AutoCAD\Favourites";
+                string directoryPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
+                directoryPath += @"\OctaneRender for AutoCAD\Favourites";
 
-                if (!System.IO.Directory.Exists(_directoryPath))
+                if (!System.IO.Directory.Exists(directoryPath))
                 {
-                    System.IO.Directory.CreateDirectory(_directoryPath);
+                    System.IO.Directory.CreateDirectory(directoryPath);
                 }
 
                 string filename;
 
-                foreach (string _strFilePath in System.IO.Directory.EnumerateFiles(_directoryPath, "*.xml"))
+                foreach (string filePath in System.IO.Directory.EnumerateFiles(directoryPath, "*.xml"))
                 {
-                    filename = System.IO.Path.GetFileNameWithoutExtension(_strFilePath);
+                    filename = System.IO.Path.GetFileNameWithoutExtension(filePath);
                     setupForm.favouritesComboBox.Items.Add(filename);
                 }
 
@@ -1232,9 +1230,9 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                 setupForm.favouritesComboBox.Items.Add(" Select to apply favourite to material");
                 setupForm.favouritesComboBox.SelectedItem = " Select to apply favourite to material";
             }
-            catch (System.Exception errorMessage)
+            catch (System.Exception ex)
             {
-                UiManager.DisplayException("FillFavouritesComboBox", errorMessage);
+                UiManager.DisplayException("FillFavouritesComboBox", ex);
             }
         }
 

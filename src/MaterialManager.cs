@@ -560,18 +560,18 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 			string materialsPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
 			materialsPath += materialsFolder;
 
-			OpenFileDialog saveFileDialog = new OpenFileDialog();
-			saveFileDialog.Filter = "Xml File|*.xml";
-			saveFileDialog.Title = "Import Material";
-			saveFileDialog.InitialDirectory = materialsPath;
+			OpenFileDialog openFileDialog = new OpenFileDialog();
+			openFileDialog.Filter = "Xml File|*.xml";
+			openFileDialog.Title = "Import Material";
+			openFileDialog.InitialDirectory = materialsPath;
 
 			if (System.IO.Directory.Exists(materialsPath) == false)
 			{
 				System.IO.Directory.CreateDirectory(materialsPath);
 			}
 
-			saveFileDialog.ShowDialog();
-			if (saveFileDialog.FileName != "")
+			openFileDialog.ShowDialog();
+			if (openFileDialog.FileName != "")
 			{
 				Node node = m_TreeView.Nodes[0].Tag as Node;
 				IntPtr octaneApiNode = node.m_OctaneApiNode;
@@ -580,7 +580,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 				Node loadedNode = null;
 				if (ProxyManager.ElementIsAProxy())
 				{
-					loadedNode = ProxyManager.LoadNodesFromMaterialFile(nodeName, saveFileDialog.FileName);
+					loadedNode = ProxyManager.LoadNodesFromMaterialFile(nodeName, openFileDialog.FileName);
 					ProxyManager.ReplaceOctaneApiNode(nodeName, loadedNode);
 				}
 				else
@@ -588,7 +588,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 					ElementIndex elementIndex = node.m_ElementIndex;
 
 					// load the new file over the node
-					loadedNode = LoadNodesFromMaterialFile(nodeName, elementIndex, saveFileDialog.FileName);
+					loadedNode = LoadNodesFromMaterialFile(nodeName, elementIndex, openFileDialog.FileName);
 					if (loadedNode == null)
 						return;
 					// replace the node tags
@@ -630,22 +630,21 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
 		public static void MenuCommand_LoadMaterialFromORBX(bool fromLocalDb = false)
 		{
-			OpenFileDialog saveFileDialog = new OpenFileDialog();
-			saveFileDialog.Filter = "ORBX|*.orbx";
-			saveFileDialog.Title = "Import Material from ORBX";
+			OpenFileDialog openFileDialog = new OpenFileDialog();
+			openFileDialog.Filter = "ORBX|*.orbx";
+			openFileDialog.Title = "Import Material from ORBX";
 
 			if (fromLocalDb)
 			{
-				Environment.SpecialFolder appData = Environment.SpecialFolder.ApplicationData;
-				string pluginsPath = System.Environment.GetFolderPath(appData);
-				pluginsPath += "\\OctaneRender\\localDb";
-				saveFileDialog.InitialDirectory = pluginsPath;
+				string localDbPath = System.Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+				localDbPath += "\\OctaneRender\\localDb";
+				openFileDialog.InitialDirectory = localDbPath;
 			}
 
-			saveFileDialog.ShowDialog();
-			if (saveFileDialog.FileName != "")
+			openFileDialog.ShowDialog();
+			if (openFileDialog.FileName != "")
 			{
-				IntPtr loadedMaterial = OctaneWrapper.LoadMaterialFromOCS(saveFileDialog.FileName);
+				IntPtr loadedMaterial = OctaneWrapper.LoadMaterialFromOCS(openFileDialog.FileName);
 				if (loadedMaterial != IntPtr.Zero)
 				{
 					Node node = m_TreeView.Nodes[0].Tag as Node;

@@ -275,11 +275,11 @@ namespace Cysarel.OctaneRender.AutoCADPlugin {
 
         public static void PickWhiteBalance(Int32 x, Int32 y) {
             if (IsInPickWhiteBalanceMode()) {
-                Node cameraNode = RenderManager.GetCurrentRenderTargetNode().GetChildNode("imager");
-                if (cameraNode != null) {
+                Node imagerNode = RenderManager.GetCurrentRenderTargetNode().GetChildNode("imager");
+                if (imagerNode != null) {
                     Float4 newValue = default(Float4);
                     OctaneWrapper.PickWhiteBalance(x, y, ref newValue);
-                    Node whiteBalanceNode = cameraNode.GetChildNode("white_balance");
+                    Node whiteBalanceNode = imagerNode.GetChildNode("white_balance");
                     if (whiteBalanceNode != null) {
                         whiteBalanceNode.m_NodeValueFloat4.x = newValue.x;
                         whiteBalanceNode.m_NodeValueFloat4.y = newValue.y;
@@ -424,7 +424,6 @@ namespace Cysarel.OctaneRender.AutoCADPlugin {
                     return;
                 }
                 m_ViewportForm = new ViewportForm();
-                System.Diagnostics.Process proc = System.Diagnostics.Process.GetCurrentProcess();
                 RenderManager.StartRender();
                 if (RenderManager.m_CancelLoad) {
                     return;

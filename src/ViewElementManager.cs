@@ -5,7 +5,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin {
     public class ViewElementManager {
         public static Dictionary<ObjectId, Node> m_Views = new Dictionary<ObjectId, Node>();
 
-        public static void CreateViewDictionay() {
+        public static void CreateViewDictionary() {
             m_Views = new Dictionary<ObjectId, Node>();
         }
     }

@@ -25,7 +25,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
         private static IntPtr m_GeometrygroupApiNode = IntPtr.Zero;
         static public void ClearAllViews()
         {
-            CreateViewDictionay();
+            CreateViewDictionary();
             m_DefaultRenderTargetNode = null;
         }
 
@@ -84,8 +84,8 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             //                                          label = Environment
             IntPtr environmentApiNode = OctaneWrapper.CreateNode(14);
 
-            var newModelApiNode = OctaneWrapper.GetPinNodeByName(environmentApiNode, "model");
-            OctaneWrapper.SetInt3Param(newModelApiNode, 0, new Int3(1, 0, 0));
+            var modelApiNode = OctaneWrapper.GetPinNodeByName(environmentApiNode, "model");
+            OctaneWrapper.SetInt3Param(modelApiNode, 0, new Int3(1, 0, 0));
             OctaneWrapper.SetPinNodeByPinName(newRendertargetApiNode, "environment", environmentApiNode);
 
             var cameraApiNode = OctaneWrapper.GetPinNodeByName(newRendertargetApiNode, "camera");
@@ -165,13 +165,12 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                 {
                     var localApplicationpath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
                     localApplicationpath += "\\OctaneRender for AutoCAD \\Defaults";
-                    string defaultsFolder = localApplicationpath;
 
-                    filepath = defaultsFolder + "\\rendertarget.xml";
+                    filepath = localApplicationpath + "\\rendertarget.xml";
                 }
 
-                Node loadNodeTreeFromXml = Node.LoadNodeTreeFromXmlFile(filepath);
-                if (loadNodeTreeFromXml == null)
+                Node loadedNode = Node.LoadNodeTreeFromXmlFile(filepath);
+                if (loadedNode == null)
                 {
                     MessageBox.Show("Error loading XML file " + filepath + ". Pls delete this file and restart AutoCAD");
                     return null;
@@ -190,35 +189,35 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                     }
                 }
 
-                IntPtr newApiNode = loadNodeTreeFromXml.m_OctaneApiNode;
+                IntPtr newApiNode = loadedNode.m_OctaneApiNode;
                 if (newApiNode != IntPtr.Zero)
                 {
-                    loadNodeTreeFromXml.DeleteThisAndAllChildNodes(); // delete all first, to avoid memleak.
+                    loadedNode.DeleteThisAndAllChildNodes(); // delete all first, to avoid memleak.
 
                     if (viewName == null)
                     {
-                        loadNodeTreeFromXml = Node.CreateNodesFromOctaneApiNodes(newApiNode, "rendertarget", null);
-                        loadNodeTreeFromXml.m_PinName = "default rendertarget";
-                        loadNodeTreeFromXml.m_ElementIndex = HostManager.GetProjectBrowserElement();
+                        loadedNode = Node.CreateNodesFromOctaneApiNodes(newApiNode, "rendertarget", null);
+                        loadedNode.m_PinName = "default rendertarget";
+                        loadedNode.m_ElementIndex = HostManager.GetProjectBrowserElement();
                     }
                     else
                     {
-                        loadNodeTreeFromXml = Node.CreateNodesFromOctaneApiNodes(newApiNode, viewName, null);
-                        loadNodeTreeFromXml.m_PinName = viewName;
-                        loadNodeTreeFromXml.m_ElementIndex = viewId;
+                        loadedNode = Node.CreateNodesFromOctaneApiNodes(newApiNode, viewName, null);
+                        loadedNode.m_PinName = viewName;
+                        loadedNode.m_ElementIndex = viewId;
                     }
                 }
 
                 if (viewName == null)
                 {
-                    RenderManager.SetCurrentRenderTarget(loadNodeTreeFromXml);
-                    m_DefaultRenderTargetNode = loadNodeTreeFromXml;
+                    RenderManager.SetCurrentRenderTarget(loadedNode);
+                    m_DefaultRenderTargetNode = loadedNode;
                 }
                 else
                 {
-                    AppendViewNode(loadNodeTreeFromXml, loadNodeTreeFromXml.m_ElementIndex);
+                    AppendViewNode(loadedNode, loadedNode.m_ElementIndex);
                 }
-                return loadNodeTreeFromXml;
+                return loadedNode;
             }
             catch(System.Exception e)
             {
@@ -241,8 +240,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                 localApplicationpath += "\\OctaneRender for AutoCAD \\Defaults";
                 if (!System.IO.Directory.Exists(localApplicationpath)) System.IO.Directory.CreateDirectory(localApplicationpath);
 
-                string defaultsFolder = localApplicationpath;
-                string filepath = defaultsFolder + "\\" + "rendertarget" + viewFileExtension;
+                string filepath = localApplicationpath + "\\" + "rendertarget" + viewFileExtension;
                 node.SaveNodeTreeToXmlFile(filepath);
             }
             catch (System.Exception e)
@@ -330,7 +328,6 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
             var oldRendertarget = RenderManager.GetCurrentRenderTargetNode();
             var node = m_TreeView.Nodes[0].Tag as Node;
-            var viewApiNode = node.m_OctaneApiNode;
             var viewName = node.m_PinName;
             if (viewName == "default rendertarget") viewName = null;
             var viewId = node.m_ElementIndex;
@@ -372,7 +369,6 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             if (dlg.FileName != "")
             {
                 Node node = m_TreeView.Nodes[0].Tag as Node;
-                var viewApiNode = node.m_OctaneApiNode;
                 var viewName = node.m_PinName;
                 if (viewName.ToLower() == "default rendertarget") viewName = null;
                 var viewId = node.m_ElementIndex;
@@ -440,11 +436,9 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                 Database db = doc.Database;
                 Editor ed = doc.Editor;
 
-                var doc2 = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-
                 using (Transaction tr = doc.TransactionManager.StartTransaction())
                 {
-                    doc2.Editor.GetCurrentView();
+                    ed.GetCurrentView();
 
                     var vt = tr.GetObject(db.ViewTableId, OpenMode.ForRead) as ViewTable;
                     foreach (var item in vt)
@@ -478,7 +472,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                         for (int i = 1; i < arrayContainer.NodeSerializerList.Count; i++)
                         {
                             NodeSerializer s = arrayContainer.NodeSerializerList[i];
-                            Node childNode = Node.CreateNodeFromNodeSerializerArray(newViewNode, s);
+                            Node.CreateNodeFromNodeSerializerArray(newViewNode, s);
                         }
 
                         ViewManager.AppendViewNode(newViewNode, HostManager.GetActive3dView());
