@@ -178,14 +178,14 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             if (material.Translucence > UiManager.GetConfiguration().m_ConfigurationData.TransparencyTransmittance ||
                 material.Opacity.Percentage * 100 < UiManager.GetConfiguration().m_ConfigurationData.TransparencyTransmittance)
             {
-                OctaneMaterial = OctaneWrapper.CreateNode(18);
+                OctaneMaterial = OctaneWrapper.CreateNode((int)OctaneNodeType.NODETYPE_MATERIAL_SPECULAR);
                 OctaneWrapper.SetName(OctaneMaterial, material.Name);
                 IntPtr fakeShadowsPin = OctaneWrapper.GetPinNodeByName(OctaneMaterial, "fake_shadows");
                 OctaneWrapper.SetInt3Param(fakeShadowsPin, 0, new Int3(1, 0, 0));
             }
             else
             {
-                OctaneMaterial = OctaneWrapper.CreateNode(16);
+                OctaneMaterial = OctaneWrapper.CreateNode((int)OctaneNodeType.NODETYPE_MATERIAL_GLOSSY);
                 OctaneWrapper.SetName(OctaneMaterial, material.Name);
 
                 IntPtr specularPin = OctaneWrapper.GetPinNodeByName(OctaneMaterial, "specular");
@@ -261,7 +261,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
         /// <returns></returns>
         public static Node ConvertMaterial(LayerTableRecord layer)
         {
-            IntPtr OctaneMaterial = OctaneWrapper.CreateNode(16);
+            IntPtr OctaneMaterial = OctaneWrapper.CreateNode((int)OctaneNodeType.NODETYPE_MATERIAL_GLOSSY);
             OctaneWrapper.SetName(OctaneMaterial, layer.Name);
 
             IntPtr diffuseColorNode = OctaneWrapper.CreateInternalNode(OctaneMaterial, "diffuse", (int)Node.Type.NT_RGB);

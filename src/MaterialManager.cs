@@ -91,7 +91,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                 IntPtr scatternode = OctaneWrapper.GetPinNodeByName(RenderManager.GetCurrentRenderTargetNode().m_OctaneApiNode, "mesh");
 				if (scatternode != IntPtr.Zero)
 				{
-					if (OctaneWrapper.GetNodeType(scatternode) == 3)
+					if (OctaneWrapper.GetNodeType(scatternode) == (int)OctaneNodeType.NODETYPE_GEOMETRY_GROUP)
 					{
 						IntPtr scatterGeoOutput = scatternode;
                         if (scatterGeoOutput != IntPtr.Zero)

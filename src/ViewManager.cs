@@ -79,10 +79,10 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             if((m_DefaultRenderTargetNode != null) && (m_DefaultRenderTargetNode.m_OctaneApiNode != IntPtr.Zero)) return m_DefaultRenderTargetNode.m_OctaneApiNode;
 
             //                                           label = Render target
-            IntPtr newRendertargetApiNode = OctaneWrapper.CreateNode(56);
+            IntPtr newRendertargetApiNode = OctaneWrapper.CreateNode((int)OctaneNodeType.NODETYPE_RENDER_TARGET);
 
             //                                          label = Environment
-            IntPtr environmentApiNode = OctaneWrapper.CreateNode(14);
+            IntPtr environmentApiNode = OctaneWrapper.CreateNode((int)OctaneNodeType.NODETYPE_DAYLIGHTENVIRONMENT);
 
             var modelApiNode = OctaneWrapper.GetPinNodeByName(environmentApiNode, "model");
             OctaneWrapper.SetInt3Param(modelApiNode, 0, new Int3(1, 0, 0));
