@@ -64,7 +64,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
         public static string[] GiModes = { "None", "Ambient", "Sample Environment", "Ambient Occlusion", "Diffuse" };
         public static string[] DaylightModels = { "Old", "New" };
         public static string[] CameraModes = { "Spherical Camera", "Cylindrical Camera" };
-        public static string[] DeepChannelKernelTypes = { "Geometric Normals", "Shading Normals", "Position", "Z depth", "Material ID", "Texture coordinates", "Not Used", "Wireframe", "Interpolated Vertex Normals", "Object Layer Id", "Ambient Occlusion", "Motion Vector" };
+        public static string[] InfoChannelKernelTypes = { "Geometric Normals", "Shading Normals", "Position", "Z depth", "Material ID", "Texture coordinates", "Not Used", "Wireframe", "Interpolated Vertex Normals", "Object Layer Id", "Ambient Occlusion", "Motion Vector" };
         public static string[] RotationOrders = { "XYZ", "XZY", "YXZ", "YZX", "ZXY", "ZYX" };
         public static Dictionary<int, string> PositionTypes = new Dictionary<int, string>() { { 1, "World Space" }, { 3, "Object Space" }, { 4, "Normal Space" } };
         public static string[] BorderModes = { "Wrap Around", "Black Color", "White Color", "Clamp Value", "Mirror" };
@@ -335,7 +335,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
         public static Float4 ConvertLinearToRgb(Float4 color)
         {
             float x, y, z;
-            float gamma = 0.055f;
+            float offset = 0.055f;
 
             float a = color.x;
             float b = color.y;
@@ -347,7 +347,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             }
             else
             {
-                x = (1.0f + gamma) * (float)Math.Pow((double)a, 1.0f / 2.4f) - gamma;
+                x = (1.0f + offset) * (float)Math.Pow((double)a, 1.0f / 2.4f) - offset;
             }
 
             if (b <= 0.0031308f)
@@ -356,7 +356,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             }
             else
             {
-                y = (1.0f + gamma) * (float)Math.Pow((double)b, 1.0f / 2.4f) - gamma;
+                y = (1.0f + offset) * (float)Math.Pow((double)b, 1.0f / 2.4f) - offset;
             }
 
             if (c <= 0.0031308f)
@@ -365,7 +365,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             }
             else
             {
-                z = (1.0f + gamma) * (float)Math.Pow((double)c, 1.0f / 2.4f) - gamma;
+                z = (1.0f + offset) * (float)Math.Pow((double)c, 1.0f / 2.4f) - offset;
             }
             Float4 toReturn = new Float4(x, y, z, 0);
 
@@ -375,7 +375,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
         public static Float4 ConvertRgbToLinear(Float4 rgb)
         {
             float x, y, z;
-            float gamma = 0.055f;
+            float offset = 0.055f;
 
             float a = rgb.x;
             float b = rgb.y;
@@ -387,7 +387,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             }
             else
             {
-                float temp = (a + gamma) * (1.0f / (1 + gamma));
+                float temp = (a + offset) * (1.0f / (1 + offset));
                 x = (float)Math.Pow((double)temp, 2.4f);
             }
 
@@ -397,7 +397,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             }
             else
             {
-                float temp = (b + gamma) * (1.0f / (1 + gamma));
+                float temp = (b + offset) * (1.0f / (1 + offset));
                 y = (float)Math.Pow((double)temp, 2.4f);
             }
 
@@ -407,7 +407,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             }
             else
             {
-                float temp = (c + gamma) * (1.0f / (1 + gamma));
+                float temp = (c + offset) * (1.0f / (1 + offset));
                 z = (float)Math.Pow((double)temp, 2.4f);
             }
             Float4 toReturn = new Float4(x, y, z, 0);
@@ -511,7 +511,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                         }
                         else if (m_PinName == "type")
                         {
-                            Str = DeepChannelKernelTypes[m_NodeValueInt3.x];
+                            Str = InfoChannelKernelTypes[m_NodeValueInt3.x];
                         }
                         else if (m_PinName == "model")
                         {
@@ -828,7 +828,6 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             if (m_NullNode == true)
             {
                 short n = 0;
-                int count = 0;
                 string nodeTypeStr = "";
                 if (m_PinInfo.mType == PinType.PINTYPE_EMISSION)
                 {
@@ -850,7 +849,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                 {
                     nodeTypeStr = "Displacement";
                 }
-                else if ((int)(m_OctaneApiNodeType) == (int)(OctaneNodeType.NODETYPE_UNKNOWN))
+                else if (m_OctaneApiNodeType == OctaneNodeType.NODETYPE_UNKNOWN)
                 {
                     m_NodeEditCtrl_NodeTypeComboBox.Items.Add(NOT_CONNECTED_STRING);
                     m_NodeEditCtrl_NodeTypeComboBox.SelectedText = NOT_CONNECTED_STRING;
@@ -869,7 +868,6 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                     if (OctaneWrapper.ApiNodeTypesStr[n, 1] == nodeTypeStr)
                     {
                         m_NodeEditCtrl_NodeTypeComboBox.Items.Add(OctaneWrapper.ApiNodeTypesStr[n, 2]);
-                        count++;
                     }
                     n++;
                 }
@@ -879,7 +877,6 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
             // Normal case
             short m = 0;
-            int count2 = 0;
             while (OctaneWrapper.ApiNodeTypesStr[m, 0] != "end")
             {
                 if (OctaneWrapper.ApiNodeTypesStr[m, 1] == OctaneWrapper.ApiNodeTypesStr[(int)m_OctaneApiNodeType, 1])
@@ -940,7 +937,6 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                     }
 
                     m_NodeEditCtrl_NodeTypeComboBox.Items.Add(OctaneWrapper.ApiNodeTypesStr[m, 2]);
-                    count2++;
                 }
                 m++;
             }
@@ -1806,20 +1802,20 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                 // External target
                 if (externalNodes.Contains((OctaneNodeType)newNodeType) == true)
                 {
-                    int numPins0 = OctaneWrapper.GetPinCount(newOctaneApiNodeObject);
-                    int numPins1 = OctaneWrapper.GetPinCount(oldNode.m_OctaneApiNode);
+                    int newPinCount = OctaneWrapper.GetPinCount(newOctaneApiNodeObject);
+                    int oldPinCount = OctaneWrapper.GetPinCount(oldNode.m_OctaneApiNode);
 
-                    for (int p0 = 0; p0 < numPins0; p0++)
+                    for (int newPinIx = 0; newPinIx < newPinCount; newPinIx++)
                     {
-                        string newPinName = OctaneWrapper.GetPinName(newOctaneApiNodeObject, p0);
+                        string newPinName = OctaneWrapper.GetPinName(newOctaneApiNodeObject, newPinIx);
 
-                        for (int p1 = 0; p1 < numPins1; p1++)
+                        for (int oldPinIx = 0; oldPinIx < oldPinCount; oldPinIx++)
                         {
-                            string oldPinName = OctaneWrapper.GetPinName(oldNode.m_OctaneApiNode, p1);
+                            string oldPinName = OctaneWrapper.GetPinName(oldNode.m_OctaneApiNode, oldPinIx);
 
                             if (oldPinName == newPinName && oldPinName != "projection")
                             {
-                                IntPtr ChildOctaneApiNode = OctaneWrapper.GetPinNode(oldNode.m_OctaneApiNode, p1);
+                                IntPtr ChildOctaneApiNode = OctaneWrapper.GetPinNode(oldNode.m_OctaneApiNode, oldPinIx);
 
                                 if (ChildOctaneApiNode != IntPtr.Zero)
                                 {
@@ -1921,7 +1917,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
             ClearNodeEditControls(m_NodeEditGroupBox);
 
-            Label traceDepthTitle;
+            Label titleLabel;
 
             int width = m_NodeEditGroupBox.Width;
 
@@ -1999,12 +1995,12 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             }
 
             // Create the common controls
-            traceDepthTitle = new Label();
-            traceDepthTitle.AutoSize = true;
-            traceDepthTitle.Location = new System.Drawing.Point(6, 21);
-            traceDepthTitle.Size = new System.Drawing.Size(60, 13);
-            traceDepthTitle.Text = "Node Type:";
-            groupBox.Controls.Add(traceDepthTitle);
+            titleLabel = new Label();
+            titleLabel.AutoSize = true;
+            titleLabel.Location = new System.Drawing.Point(6, 21);
+            titleLabel.Size = new System.Drawing.Size(60, 13);
+            titleLabel.Text = "Node Type:";
+            groupBox.Controls.Add(titleLabel);
 
             m_NodeEditCtrl_NodeTypeComboBox = new ComboBox();
             m_NodeEditCtrl_NodeTypeComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
@@ -2022,12 +2018,12 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             {
                 case OctaneNodeType.NT_TRANSFORM_VALUE:
                     {
-                        traceDepthTitle = new Label();
-                        traceDepthTitle.AutoSize = false;
-                        traceDepthTitle.Location = new System.Drawing.Point(15, 50);
-                        traceDepthTitle.Size = new System.Drawing.Size(280, 40);
-                        traceDepthTitle.Text = "Convert to a 3D Transformation to edit.";
-                        groupBox.Controls.Add(traceDepthTitle);
+                        titleLabel = new Label();
+                        titleLabel.AutoSize = false;
+                        titleLabel.Location = new System.Drawing.Point(15, 50);
+                        titleLabel.Size = new System.Drawing.Size(280, 40);
+                        titleLabel.Text = "Convert to a 3D Transformation to edit.";
+                        groupBox.Controls.Add(titleLabel);
                         break;
                     }
                 case OctaneNodeType.NODETYPE_FLOATTEXTURE:
@@ -2086,11 +2082,11 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                         SetupIntField(2, "Y:", 70);
 
                         int yoffset = 95;
-                        traceDepthTitle = new Label();
-                        traceDepthTitle.AutoSize = true;
-                        traceDepthTitle.Location = new System.Drawing.Point(6, yoffset);
-                        traceDepthTitle.Text = "Lock Aspect Ratio:";
-                        groupBox.Controls.Add(traceDepthTitle);
+                        titleLabel = new Label();
+                        titleLabel.AutoSize = true;
+                        titleLabel.Location = new System.Drawing.Point(6, yoffset);
+                        titleLabel.Text = "Lock Aspect Ratio:";
+                        groupBox.Controls.Add(titleLabel);
                         m_NodeEditCtrl_LockAspectRatioCheckBox = new CheckBox();
                         m_NodeEditCtrl_LockAspectRatioCheckBox.AutoSize = true;
                         m_NodeEditCtrl_LockAspectRatioCheckBox.Location = new System.Drawing.Point(110, yoffset + 2);
@@ -2124,11 +2120,11 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                     }
                 case OctaneNodeType.NODETYPE_BOOL:
                     {
-                        traceDepthTitle = new Label();
-                        traceDepthTitle.AutoSize = true;
-                        traceDepthTitle.Location = new System.Drawing.Point(15, 50);
-                        traceDepthTitle.Text = "Enabled:";
-                        groupBox.Controls.Add(traceDepthTitle);
+                        titleLabel = new Label();
+                        titleLabel.AutoSize = true;
+                        titleLabel.Location = new System.Drawing.Point(15, 50);
+                        titleLabel.Text = "Enabled:";
+                        groupBox.Controls.Add(titleLabel);
                         m_NodeEditCtrl_CheckBox = new CheckBox();
                         m_NodeEditCtrl_CheckBox.AutoSize = true;
                         m_NodeEditCtrl_CheckBox.Location = new System.Drawing.Point(80, 50);
@@ -2139,11 +2135,11 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                     }
                 case OctaneNodeType.NODETYPE_TEXTURE_RGBSPECTRUM:
                     {
-                        traceDepthTitle = new Label();
-                        traceDepthTitle.AutoSize = true;
-                        traceDepthTitle.Location = new System.Drawing.Point(15, 50);
-                        traceDepthTitle.Text = "Color:";
-                        groupBox.Controls.Add(traceDepthTitle);
+                        titleLabel = new Label();
+                        titleLabel.AutoSize = true;
+                        titleLabel.Location = new System.Drawing.Point(15, 50);
+                        titleLabel.Text = "Color:";
+                        groupBox.Controls.Add(titleLabel);
                         m_NodeEditCtrl_ColorButton = new Button();
                         m_NodeEditCtrl_ColorButton.Location = new System.Drawing.Point(80, 50);
                         m_NodeEditCtrl_ColorButton.Size = new System.Drawing.Size(180, 50);
@@ -2159,11 +2155,11 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                 case OctaneNodeType.NODETYPE_TEXTURE_ALPHAIMAGE:
                 case OctaneNodeType.NODETYPE_TEXTURE_FLOATIMAGE:
                     {
-                        traceDepthTitle = new Label();
-                        traceDepthTitle.AutoSize = true;
-                        traceDepthTitle.Location = new System.Drawing.Point(15, 50);
-                        traceDepthTitle.Text = "Image:";
-                        groupBox.Controls.Add(traceDepthTitle);
+                        titleLabel = new Label();
+                        titleLabel.AutoSize = true;
+                        titleLabel.Location = new System.Drawing.Point(15, 50);
+                        titleLabel.Text = "Image:";
+                        groupBox.Controls.Add(titleLabel);
                         m_NodeEditCtrl_ImageButton = new Button();
                         m_NodeEditCtrl_ImageButton.Location = new System.Drawing.Point(80, 50);
                         m_NodeEditCtrl_ImageButton.Size = new System.Drawing.Size(180, 23);
@@ -2190,11 +2186,11 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                     {
                         if (m_PinName == "response")
                         {
-                            traceDepthTitle = new Label();
-                            traceDepthTitle.AutoSize = true;
-                            traceDepthTitle.Location = new System.Drawing.Point(6, 50);
-                            traceDepthTitle.Text = "Response:";
-                            groupBox.Controls.Add(traceDepthTitle);
+                            titleLabel = new Label();
+                            titleLabel.AutoSize = true;
+                            titleLabel.Location = new System.Drawing.Point(6, 50);
+                            titleLabel.Text = "Response:";
+                            groupBox.Controls.Add(titleLabel);
                             m_NodeEditCtrl_ResponseComboBox = new ComboBox();
                             m_NodeEditCtrl_ResponseComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
                             m_NodeEditCtrl_ResponseComboBox.Location = new System.Drawing.Point(70, 48);
@@ -2214,9 +2210,9 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                         }
                         else
                         {
-                            traceDepthTitle = new Label();
-                            traceDepthTitle.AutoSize = true;
-                            traceDepthTitle.Location = new System.Drawing.Point(15, 50);
+                            titleLabel = new Label();
+                            titleLabel.AutoSize = true;
+                            titleLabel.Location = new System.Drawing.Point(15, 50);
 
                             m_NodeEditCtrl_ListIntComboBox = new ComboBox();
                             m_NodeEditCtrl_ListIntComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
@@ -2225,32 +2221,32 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                             m_NodeEditCtrl_ListIntComboBox.Sorted = false;
                             if (m_PinName == "GI_mode")
                             {
-                                traceDepthTitle.Text = "GI Mode:";
+                                titleLabel.Text = "GI Mode:";
                                 m_NodeEditCtrl_ListIntComboBox.Items.AddRange(GiModes);
                             }
                             else if (m_PinName == "type")
                             {
-                                traceDepthTitle.Text = "Type:";
-                                m_NodeEditCtrl_ListIntComboBox.Items.AddRange(DeepChannelKernelTypes);
+                                titleLabel.Text = "Type:";
+                                m_NodeEditCtrl_ListIntComboBox.Items.AddRange(InfoChannelKernelTypes);
                             }
                             else if (m_PinName == "model")
                             {
-                                traceDepthTitle.Text = "Model:";
+                                titleLabel.Text = "Model:";
                                 m_NodeEditCtrl_ListIntComboBox.Items.AddRange(DaylightModels);
                             }
                             else if (m_PinName == "cameramode")
                             {
-                                traceDepthTitle.Text = "Mode:";
+                                titleLabel.Text = "Mode:";
                                 m_NodeEditCtrl_ListIntComboBox.Items.AddRange(CameraModes);
                             }
                             else if (m_PinName == "rotationOrder")
                             {
-                                traceDepthTitle.Text = "Rot Order:";
+                                titleLabel.Text = "Rot Order:";
                                 m_NodeEditCtrl_ListIntComboBox.Items.AddRange(RotationOrders);
                             }
                             else if (m_PinName == "positionType")
                             {
-                                traceDepthTitle.Text = "Position:";
+                                titleLabel.Text = "Position:";
 
                                 foreach (string str in PositionTypes.Values)
                                 {
@@ -2261,7 +2257,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                             }
                             else if (m_PinName == "levelOfDetail")
                             {
-                                traceDepthTitle.Text = "LoD:";
+                                titleLabel.Text = "LoD:";
 
                                 foreach (string str in LevelOfDetails.Values)
                                 {
@@ -2272,12 +2268,12 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                             }
                             else if (m_PinName == "stereoMode")
                             {
-                                traceDepthTitle.Text = "Mode:";
+                                titleLabel.Text = "Mode:";
                                 m_NodeEditCtrl_ListIntComboBox.Items.AddRange(StereoModes);
                             }
                             else if (m_PinName == "stereoOutput")
                             {
-                                traceDepthTitle.Text = "Output:";
+                                titleLabel.Text = "Output:";
                                 foreach (string str in StereoOutputs.Values)
                                 {
                                     m_NodeEditCtrl_ListIntComboBox.Items.Add(str);
@@ -2287,16 +2283,16 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                             }
                             else if (m_PinName == "noiseType")
                             {
-                                traceDepthTitle.Text = "Noise Type:";
+                                titleLabel.Text = "Noise Type:";
                                 m_NodeEditCtrl_ListIntComboBox.Items.AddRange(NoiseTypes);
                             }
                             else if (m_PinName == "borderMode")
                             {
-                                traceDepthTitle.Text = "Border:";
+                                titleLabel.Text = "Border:";
                                 m_NodeEditCtrl_ListIntComboBox.Items.AddRange(BorderModes);
                             }
 
-                            groupBox.Controls.Add(traceDepthTitle);
+                            groupBox.Controls.Add(titleLabel);
                             groupBox.Controls.Add(m_NodeEditCtrl_ListIntComboBox);
 
                             if (m_PinName != "positionType" &&
@@ -2312,11 +2308,11 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                     }
                 case OctaneNodeType.NODETYPE_CAMERARESPONSEDIST:
                     {
-                        traceDepthTitle = new Label();
-                        traceDepthTitle.AutoSize = true;
-                        traceDepthTitle.Location = new System.Drawing.Point(15, 50);
-                        traceDepthTitle.Text = "Response:";
-                        groupBox.Controls.Add(traceDepthTitle);
+                        titleLabel = new Label();
+                        titleLabel.AutoSize = true;
+                        titleLabel.Location = new System.Drawing.Point(15, 50);
+                        titleLabel.Text = "Response:";
+                        groupBox.Controls.Add(titleLabel);
                         m_NodeEditCtrl_ResponseComboBox = new ComboBox();
                         m_NodeEditCtrl_ResponseComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
                         m_NodeEditCtrl_ResponseComboBox.Location = new System.Drawing.Point(80, 50);
@@ -2609,8 +2605,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             nsArray.NodeSerializerList = new List<NodeSerializer>();
             CreateNodeSerializerArray(nsArray);
 
-            string saveFileName = fileName;
-            Stream streamWrite = File.Open(saveFileName, FileMode.Create);
+            Stream streamWrite = File.Open(fileName, FileMode.Create);
             try
             {
                 XmlSerializer x = new XmlSerializer(nsArray.GetType());
@@ -3122,8 +3117,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                 ClearNodeReferences();
 
                 // Store all sub-nodes and stored param values in the target copy node recursively
-                int i = GetNodeTypeIntFromNodeTypeString(m_ClipboardNodes.NodeSerializerList[0].NodeType);
-                m_OctaneApiNodeType = (OctaneNodeType)i;
+                m_OctaneApiNodeType = (OctaneNodeType)GetNodeTypeIntFromNodeTypeString(m_ClipboardNodes.NodeSerializerList[0].NodeType);
 
                 m_NodeValueFloat4 = m_ClipboardNodes.NodeSerializerList[0].NodeValueFloat4;
                 m_NodeValueInt3 = m_ClipboardNodes.NodeSerializerList[0].NodeValueInt3;
@@ -3371,12 +3365,12 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                         }
                         else
                         {
-                            double oldMinInt = m_PinInfo.mMinValue;
-                            double oldMaxInt = m_PinInfo.mMaxValue;
+                            double newMinInt = m_PinInfo.mMinValue;
+                            double newMaxInt = m_PinInfo.mMaxValue;
 
                             oldRange = oldMax - oldMin;
-                            newRange = oldMaxInt - oldMinInt;
-                            sliderValue = (oldMinInt + (sliderValue * (newRange) / oldRange));
+                            newRange = newMaxInt - newMinInt;
+                            sliderValue = (newMinInt + (sliderValue * (newRange) / oldRange));
                         }
                         textBox.Text = ((int)sliderValue).ToString();
                         break;
