@@ -342,7 +342,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                                 Section section = entityClone as Section;
                                 Body body = entityClone as Body;
                                 SubDMesh subDMesh = entityClone as SubDMesh;
-                                PolyFaceMesh pentface = entityClone as PolyFaceMesh;
+                                PolyFaceMesh polyFaceMesh = entityClone as PolyFaceMesh;
                                 PolygonMesh polyMesh = entityClone as PolygonMesh;
                                 Region region = entityClone as Region;
                                 Surface surface = entityClone as Surface;
@@ -362,7 +362,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                                 {
                                     ProcessSubDMesh(subDMesh);
                                 }
-                                else if (pentface != null)
+                                else if (polyFaceMesh != null)
                                 {
                                     // the mesh in the database: its vertices and face records are opened by id
                                     ProcessPolyFaceMesh((PolyFaceMesh)ent);
@@ -434,7 +434,6 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
             // the drawing loaded, whichever is active now
             Document document = m_Document;
-            Database database = document.Database;
 
             m_LoadStage = 2;
 
@@ -527,10 +526,10 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
         {
             try
             {
-                ObjectId type = entity.MaterialId;
+                ObjectId materialSourceId = entity.MaterialId;
                 if (entity.Material == "ByLayer")
                 {
-                    type = entity.LayerId;
+                    materialSourceId = entity.LayerId;
                 }
                 else if (entity.Material == "")
                 {
@@ -540,12 +539,12 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                     {
                         if (mat.Name == "ByLayer")
                         {
-                            type = entity.LayerId;
+                            materialSourceId = entity.LayerId;
                         }
                         mat.Dispose();
                     }
                 }
-                return _materials.AddMaterial(type);
+                return _materials.AddMaterial(materialSourceId);
             }
             catch (Autodesk.AutoCAD.Runtime.Exception)
             {    }
@@ -575,18 +574,18 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
                 ApiVector normal  = HostManager.ConvertAxis(nX, nY, nZ);
 
-                Point3d faceVertix = face.GetVertexAt(0);
+                Point3d faceVertex = face.GetVertexAt(0);
                 
                 m_Vertices[m_VertexIndex] = HostManager.ConvertAxis(
-                faceVertix.X * HostManager.UnitScale, 
-                faceVertix.Y * HostManager.UnitScale,
-                faceVertix.Z * HostManager.UnitScale);
+                faceVertex.X * HostManager.UnitScale, 
+                faceVertex.Y * HostManager.UnitScale,
+                faceVertex.Z * HostManager.UnitScale);
                 
                 
                 m_Normals[m_UvNormalIndex] = normal;
                 m_Uvws[m_UvNormalIndex] = HostManager.ConvertAxis(
-                faceVertix.X,
-                faceVertix.Z,
+                faceVertex.X,
+                faceVertex.Z,
                 0);
 
                 m_PolyVertexIndices[m_PolygonVertexIndex] = m_VertexIndex;
@@ -596,16 +595,16 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                 m_PolygonVertexIndex++;
                 m_VertexIndex++;
 
-                faceVertix = face.GetVertexAt(1);
+                faceVertex = face.GetVertexAt(1);
                 m_Vertices[m_VertexIndex] = HostManager.ConvertAxis(
-                faceVertix.X * HostManager.UnitScale,
-                faceVertix.Y * HostManager.UnitScale,
-                faceVertix.Z * HostManager.UnitScale);
+                faceVertex.X * HostManager.UnitScale,
+                faceVertex.Y * HostManager.UnitScale,
+                faceVertex.Z * HostManager.UnitScale);
                 
                 m_Normals[m_UvNormalIndex]  = normal;
                 m_Uvws[m_UvNormalIndex]     = HostManager.ConvertAxis(
-                faceVertix.X,
-                faceVertix.Z,
+                faceVertex.X,
+                faceVertex.Z,
                 0);
 
                 m_PolyVertexIndices[m_PolygonVertexIndex] = m_VertexIndex;
@@ -615,16 +614,16 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                 m_VertexIndex++;
                 m_UvNormalIndex++;
 
-                faceVertix = face.GetVertexAt(2);
+                faceVertex = face.GetVertexAt(2);
                 m_Vertices[m_VertexIndex] = HostManager.ConvertAxis(
-                    faceVertix.X * HostManager.UnitScale,
-                    faceVertix.Y * HostManager.UnitScale,
-                    faceVertix.Z * HostManager.UnitScale
+                    faceVertex.X * HostManager.UnitScale,
+                    faceVertex.Y * HostManager.UnitScale,
+                    faceVertex.Z * HostManager.UnitScale
                     );
                 m_Normals[m_UvNormalIndex]  = normal;
                 m_Uvws[m_UvNormalIndex]     = HostManager.ConvertAxis(
-                faceVertix.X,
-                faceVertix.Z,
+                faceVertex.X,
+                faceVertex.Z,
                 0);
 
                 m_PolyVertexIndices[m_PolygonVertexIndex] = m_VertexIndex;
@@ -634,16 +633,16 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                 m_VertexIndex++;
                 m_UvNormalIndex++;
 
-                faceVertix = face.GetVertexAt(3);
+                faceVertex = face.GetVertexAt(3);
                 m_Vertices[m_VertexIndex] = HostManager.ConvertAxis(
-                    faceVertix.X * HostManager.UnitScale,
-                    faceVertix.Y * HostManager.UnitScale,
-                    faceVertix.Z * HostManager.UnitScale
+                    faceVertex.X * HostManager.UnitScale,
+                    faceVertex.Y * HostManager.UnitScale,
+                    faceVertex.Z * HostManager.UnitScale
                     );
                 m_Normals[m_UvNormalIndex]  = normal;
                 m_Uvws[m_UvNormalIndex]     = HostManager.ConvertAxis(
-                faceVertix.X,
-                faceVertix.Z,
+                faceVertex.X,
+                faceVertex.Z,
                 0);
 
                 m_PolyVertexIndices[m_PolygonVertexIndex] = m_VertexIndex;
@@ -953,9 +952,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                                     // Loop through all the new vert's we created and save them
                                     foreach (PointInt point in vertexLookup.Keys)
                                     {
-                                        PointInt pointInt = point;
-
-                                        m_Vertices[m_VertexIndex] = HostManager.ConvertAxis(pointInt.X, pointInt.Y, pointInt.Z);
+                                        m_Vertices[m_VertexIndex] = HostManager.ConvertAxis(point.X, point.Y, point.Z);
                                         // cancel out the scale factored applied
                                         m_Vertices[m_VertexIndex].x /= (float)PointInt.scaleFactor;
                                         m_Vertices[m_VertexIndex].y /= (float)PointInt.scaleFactor;
@@ -1101,12 +1098,10 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                     break;
                 }
 
-                Point3d p = (Point3d)point;
-
                 m_Vertices[m_VertexIndex] = HostManager.ConvertAxis(
-                    p.X * HostManager.UnitScale,
-                    p.Y * HostManager.UnitScale,
-                    p.Z * HostManager.UnitScale);
+                    point.X * HostManager.UnitScale,
+                    point.Y * HostManager.UnitScale,
+                    point.Z * HostManager.UnitScale);
 
                
                 m_Normals[m_UvNormalIndex] = HostManager.ConvertAxis(0, 1, 0);
@@ -1146,7 +1141,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                     }
                     else
                     {
-                        int newFramePolyIndex = m_PolygonVertexIndex;
+                        int firstPolyVertexIndex = m_PolygonVertexIndex;
 
                         m_PolyVertexIndices[m_PolygonVertexIndex] = p1 + vertexOffset;
                         m_PolyNormalIndices[m_PolygonVertexIndex] = p1 + uvNormalOffset;
@@ -1164,7 +1159,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                         m_PolygonVertexIndex++;
 
 
-                        CalculateNormal(newFramePolyIndex, md.VertexArray[p1], md.VertexArray[p2], md.VertexArray[p3]);
+                        CalculateNormal(firstPolyVertexIndex, md.VertexArray[p1], md.VertexArray[p2], md.VertexArray[p3]);
 
                         m_VerticesPerPoly[m_PolygonIndex] = n;
                         m_PolyMaterialIndices[m_PolygonIndex] = materialIndex;
@@ -1181,7 +1176,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             try
             {
                 // Calculate distance tolerance based on extents
-                double len = (double)nurbSurface.Bounds.Value.MaxPoint.DistanceTo(nurbSurface.Bounds.Value.MinPoint);
+                double len = nurbSurface.Bounds.Value.MaxPoint.DistanceTo(nurbSurface.Bounds.Value.MinPoint);
 
                 // Get tesselated faceted version
                 MeshFaceterData ctrl = new MeshFaceterData();
@@ -1207,12 +1202,10 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                         break;
                     }
 
-                    Point3d p = (Point3d)point;
-
                     m_Vertices[m_VertexIndex] = HostManager.ConvertAxis(
-                        p.X * HostManager.UnitScale,
-                        p.Y * HostManager.UnitScale,
-                        p.Z * HostManager.UnitScale);
+                        point.X * HostManager.UnitScale,
+                        point.Y * HostManager.UnitScale,
+                        point.Z * HostManager.UnitScale);
 
                    
                     m_Normals[m_UvNormalIndex] = HostManager.ConvertAxis(0, 1, 0);
@@ -1247,7 +1240,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                         }
                         else
                         {
-                            int newFramePolyIndex = m_PolygonVertexIndex;
+                            int firstPolyVertexIndex = m_PolygonVertexIndex;
 
                             m_PolyVertexIndices[m_PolygonVertexIndex] = p1 + vertexOffset;
                             m_PolyNormalIndices[m_PolygonVertexIndex] = p1 + uvNormalOffset;
@@ -1264,7 +1257,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                             m_PolyUvwIndices[m_PolygonVertexIndex]    = p3 + uvNormalOffset;
                             m_PolygonVertexIndex++;
 
-                            CalculateNormal(newFramePolyIndex, md.VertexArray[p1], md.VertexArray[p2], md.VertexArray[p3]);
+                            CalculateNormal(firstPolyVertexIndex, md.VertexArray[p1], md.VertexArray[p2], md.VertexArray[p3]);
 
                             m_VerticesPerPoly[m_PolygonIndex] = n;
                             m_PolyMaterialIndices[m_PolygonIndex] = materialIndex;
@@ -1326,7 +1319,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
                 int materialIndex = GetMaterialIndex(polygonMesh);
 
-                double len = (double)polygonMesh.Bounds.Value.MaxPoint.DistanceTo(polygonMesh.Bounds.Value.MinPoint);
+                double len = polygonMesh.Bounds.Value.MaxPoint.DistanceTo(polygonMesh.Bounds.Value.MinPoint);
 
                 MeshFaceterData ctrl = new MeshFaceterData();
 
