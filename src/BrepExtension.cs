@@ -18,14 +18,14 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 {
     static class BrepExtension
     {
-        private static class AcBrLoopVertexTraverser
+        private static class AcBrElement2dNodeTraverser
         {
             [DllImport("acbr20.dbx", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.ThisCall, EntryPoint = "?getParamPoint@AcBrElement2dNodeTraverser@@QEBA?AW4ErrorStatus@AcBr@@AEAVAcGePoint2d@@@Z")]
             [System.Security.SuppressUnmanagedCodeSecurity]
             public static extern int getParamPoint(IntPtr e2d, ref AcGePoint2d point);
 
             [DllImport("acbr20.dbx", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.ThisCall, EntryPoint = "?getSurfaceNormal@AcBrElement2dNodeTraverser@@QEBA?AW4ErrorStatus@AcBr@@AEAVAcGeVector3d@@@Z")]
-            public static extern int getSurfaceNormal(IntPtr e2d, ref AcGePoint3d point);
+            public static extern int getSurfaceNormal(IntPtr e2d, ref AcGeVector3d normal);
         };
 
         public struct AcGePoint2d
@@ -34,7 +34,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             public double y;
         }
 
-        public struct AcGePoint3d
+        public struct AcGeVector3d
         {
             public double x;
             public double y;
@@ -44,15 +44,15 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
         public static Point2d GetParamPoint(this Autodesk.AutoCAD.BoundaryRepresentation.Element2dNodeEnumerator e2d) 
         {
             AcGePoint2d point = new AcGePoint2d();
-            AcBrLoopVertexTraverser.getParamPoint(e2d.UnmanagedObject, ref point);
+            AcBrElement2dNodeTraverser.getParamPoint(e2d.UnmanagedObject, ref point);
             return new Point2d(point.x, point.y);
         }
 
         public static Point3d GetSurfaceNormal(this Autodesk.AutoCAD.BoundaryRepresentation.Element2dNodeEnumerator e2d) 
         {
-            AcGePoint3d point = new AcGePoint3d();
-            AcBrLoopVertexTraverser.getSurfaceNormal(e2d.UnmanagedObject, ref point );
-            return new Point3d(point.x, point.y, point.z);
+            AcGeVector3d normal = new AcGeVector3d();
+            AcBrElement2dNodeTraverser.getSurfaceNormal(e2d.UnmanagedObject, ref normal );
+            return new Point3d(normal.x, normal.y, normal.z);
 
         }
     }
