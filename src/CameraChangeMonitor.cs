@@ -48,11 +48,10 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             m_TargetPosition = view.Target.TransformBy(doc.Editor.CurrentUserCoordinateSystem);
             m_ViewDirection = view.ViewDirection.TransformBy(doc.Editor.CurrentUserCoordinateSystem);
 
-            ViewportTableRecord viewport = null;
             ObjectId viewportId = doc.Editor.ActiveViewportId;
             object o = viewportId.GetObject(OpenMode.ForRead, false);
 
-            viewport = o as ViewportTableRecord;
+            ViewportTableRecord viewport = o as ViewportTableRecord;
             m_SunOn = false;
 
             // in paper space the active viewport is a Viewport entity
@@ -90,14 +89,13 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                 Point3d target = view.Target.TransformBy(doc.Editor.CurrentUserCoordinateSystem);
                 Vector3d viewDirection = view.ViewDirection.TransformBy(doc.Editor.CurrentUserCoordinateSystem);
 
-                Autodesk.AutoCAD.DatabaseServices.Transaction tr = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.TransactionManager.StartTransaction();
+                Autodesk.AutoCAD.DatabaseServices.Transaction tr = doc.TransactionManager.StartTransaction();
 
                 using (tr) {
-                    ViewportTableRecord viewport = null;
                     ObjectId viewportId = doc.Editor.ActiveViewportId;
                     object o = viewportId.GetObject(OpenMode.ForRead, false);
 
-                    viewport = o as ViewportTableRecord;
+                    ViewportTableRecord viewport = o as ViewportTableRecord;
                     if (viewport != null || o is Autodesk.AutoCAD.DatabaseServices.Viewport) {
 
                         ObjectId sunId = viewport != null ? viewport.SunId : ((Autodesk.AutoCAD.DatabaseServices.Viewport)o).SunId;
@@ -153,8 +151,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             HostManager.SetAnimationButtonsStatus();
 
             if (UiManager.IsViewportOpen()) {
-                Float4 v4;
-                v4 = new Float4();
+                Float4 v4 = new Float4();
 
                 if (!UiManager.IsCameraLocked()) {
                     Node octaneCameraNode = RenderManager.GetCurrentRenderTargetNode().GetChildNode("camera");
@@ -191,10 +188,9 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
 
                         Node upNode = octaneCameraNode.GetChildNode("up");
                         if (upNode != null) {
-                            ApiVector converted = new ApiVector((float)m_UpDirection.X, (float)m_UpDirection.Y, (float)m_UpDirection.Z);
-                            v4.x = converted.x;
-                            v4.y = converted.y;
-                            v4.z = converted.z;
+                            v4.x = (float)m_UpDirection.X;
+                            v4.y = (float)m_UpDirection.Y;
+                            v4.z = (float)m_UpDirection.Z;
 
                             float length = (float)Math.Sqrt(v4.x * v4.x + v4.y * v4.y + v4.z * v4.z);
                             v4.x = v4.x / length;

@@ -250,8 +250,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin {
             if (IsInPickFocusMode()) {
                 Node cameraNode = RenderManager.GetCurrentRenderTargetNode().GetChildNode("camera");
                 if (cameraNode != null) {
-                    float newValue = 0;
-                    newValue = OctaneWrapper.PickFocus(x, y);
+                    float newValue = OctaneWrapper.PickFocus(x, y);
                     if (newValue != 0) {
                         Node focalDepthNode = cameraNode.GetChildNode("focalDepth");
                         if (focalDepthNode != null) {
