@@ -189,12 +189,8 @@ namespace Autodesk.AutoCAD.BoundaryRepresentation
         }
     }
 
-    public class EnumeratorBase : DisposableWrapper
-    {
-    }
-
     // UnmanagedObject holds the current node's parameter point (2 doubles) and surface normal (3 doubles) for acbr20's traverser calls.
-    public class Element2dNodeEnumerator : EnumeratorBase
+    public class Element2dNodeEnumerator : DisposableWrapper
     {
         private readonly Element2d m_Element;
         private readonly IntPtr m_Native = Marshal.AllocHGlobal(5 * sizeof(double));
