@@ -2772,6 +2772,13 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
             }
         }
 
+        // a stored image file name is "file" + PKG_STRING + "package" when the image is in an ORBX package
+        private void SplitPackageFromNodeValueString()
+        {
+            m_Package = m_NodeValueString.Substring(m_NodeValueString.IndexOf(PKG_STRING) + 4);
+            m_NodeValueString = m_NodeValueString.Substring(0, m_NodeValueString.IndexOf(PKG_STRING));
+        }
+
         public static Node CreateNodeFromNodeSerializerArray(Node rootNode, NodeSerializer ns)
         {
             try
@@ -2861,8 +2868,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                                 newNode.m_NodeValueString = ns.NodeValueString;
                                 if (newNode.m_NodeValueString.Contains(PKG_STRING))
                                 {
-                                    newNode.m_Package = newNode.m_NodeValueString.Substring(newNode.m_NodeValueString.IndexOf(PKG_STRING) + 4);
-                                    newNode.m_NodeValueString = newNode.m_NodeValueString.Substring(0, newNode.m_NodeValueString.IndexOf(PKG_STRING));
+                                    newNode.SplitPackageFromNodeValueString();
                                 }
                                 else if (newNode.m_NodeValueString.Length > 0 && newNode.m_NodeValueString.Contains(Path.DirectorySeparatorChar.ToString())==false)
                                 {
@@ -3125,8 +3131,7 @@ namespace Cysarel.OctaneRender.AutoCADPlugin
                 m_Package = "";
                 if (m_NodeValueString != null && m_NodeValueString.Contains(PKG_STRING))
                 {
-                    m_Package = m_NodeValueString.Substring(m_NodeValueString.IndexOf(PKG_STRING) + 4);
-                    m_NodeValueString = m_NodeValueString.Substring(0, m_NodeValueString.IndexOf(PKG_STRING));
+                    SplitPackageFromNodeValueString();
                 }
 
                 m_NodeReferenceNumber = m_ClipboardNodes.NodeSerializerList[0].NodeReferenceNumber;
